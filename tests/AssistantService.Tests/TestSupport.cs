@@ -1,0 +1,125 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Evritra.Voice.Common;
+using Evritra.Voice.Message;
+using Newtonsoft.Json.Linq;
+
+namespace Evritra.Voice.Tests
+{
+    /// <summary>
+    /// One data folder, registry and message port for the whole run, as the service has one.
+    /// </summary>
+    public static class TestEnvironment
+    {
+        public static readonly string DataFolder = Path.Combine(Path.GetTempPath(), "lvad-tests-" + Guid.NewGuid().ToString("N"));
+        public static readonly int Port;
+
+        static TestEnvironment()
+        {
+            Directory.CreateDirectory(DataFolder);
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(DataFolder, "registry"));
+            Environment.SetEnvironmentVariable("HOME", DataFolder);
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            File.WriteAllText(Path.Combine(DataFolder, "LVAD.ini"), "[message]\nhost=localhost\nport=" + Port + "\n");
+            NativeWrapper.InitNativeConfig(DataFolder, "LVAD", LogLevel.Debug, "test");
+        }
+    }
+
+    /// <summary>
+    /// A client program of the message server: names itself, then reads what the service sends.
+    /// </summary>
+    public sealed class TestClient : IDisposable
+    {
+        private readonly TcpClient _tcp;
+        private readonly StreamWriter _writer;
+        private readonly BlockingCollection<JObject> _received = new BlockingCollection<JObject>();
+
+        private TestClient(string clientType)
+        {
+            _tcp = new TcpClient("localhost", TestEnvironment.Port);
+            var stream = _tcp.GetStream();
+            _writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
+            var reader = new StreamReader(stream, Encoding.UTF8);
+            new Thread(() =>
+            {
+                try
+                {
+                    string line;
+                    while ((line = reader.ReadLine()) != null)
+                    {
+                        _received.Add(JObject.Parse(line));
+                    }
+                }
+                catch (Exception)
+                {
+                }
+                _received.CompleteAdding();
+            }) { IsBackground = true }.Start();
+            _writer.WriteLine(new JObject { { "ClientType", clientType } }.ToString(Newtonsoft.Json.Formatting.None));
+        }
+
+        /// <summary>
+        /// Connects and returns once the server has announced the client.
+        /// </summary>
+        public static TestClient Connect(ClientType type)
+        {
+            var connected = new ManualResetEventSlim();
+            Action<MessageNotify, ClientType, object, int> handler = (n, t, o, i) =>
+            {
+                if (n == MessageNotify.ClientConnected && t == type)
+                {
+                    connected.Set();
+                }
+            };
+            ServerMessageController.Instance.NotifyEvent += handler;
+            var client = new TestClient(type.ToString());
+            bool ok = connected.Wait(5000);
+            ServerMessageController.Instance.NotifyEvent -= handler;
+            if (!ok)
+            {
+                throw new TimeoutException(type + " was not announced");
+            }
+            return client;
+        }
+
+        public void Send(ushort serialnum, string message, bool reply = false)
+        {
+            var line = new JObject { { "Serialnum", serialnum }, { "Message", message } };
+            if (reply)
+            {
+                line.Add("Reply", true);
+            }
+            _writer.WriteLine(line.ToString(Newtonsoft.Json.Formatting.None));
+        }
+
+        /// <summary>
+        /// The next received line whose message contains the text; null when none comes in time.
+        /// </summary>
+        public JObject WaitFor(string text, int timeoutMs = 5000)
+        {
+            var end = DateTime.Now.AddMilliseconds(timeoutMs);
+            while (DateTime.Now < end)
+            {
+                if (_received.TryTake(out var line, end - DateTime.Now > TimeSpan.Zero ? end - DateTime.Now : TimeSpan.Zero)
+                    && line["Message"].ToString().Contains(text))
+                {
+                    return line;
+                }
+            }
+            return null;
+        }
+
+        public void Dispose()
+        {
+            _tcp.Close();
+        }
+    }
+}
