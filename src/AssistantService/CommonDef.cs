@@ -165,6 +165,15 @@ namespace Evritra.Voice.AssistantService
         cui_gettoken_error = 6,
 
         /// <summary>
+        /// Keyword trigger authorized; trigger_success and trigger_error follow as 12 and 13.
+        /// </summary>
+        trigger_authorized = 11,
+
+        trigger_success,
+
+        trigger_error,
+
+        /// <summary>
         /// Complete recognize with the final result
         /// </summary>
         asr_result = 16,
@@ -175,8 +184,9 @@ namespace Evritra.Voice.AssistantService
         asr_delta = 17,
 
         /// <summary>
-        /// Numbered values group events by source: 16 onward for recognition results, 31 for speech
-        /// output, 41 for transcription, and 51 and above for single events. Unnumbered members
+        /// Numbered values group events by source: 11 for the keyword trigger, 16 onward for
+        /// recognition results, 31 for speech output, 41 for transcription, and 51 and above for
+        /// single events. Unnumbered members
         /// take the previous value plus one, so an insertion inside a group changes the later codes
         /// in that group.
         /// </summary>
@@ -228,7 +238,7 @@ namespace Evritra.Voice.AssistantService
         speech_error,
 
         /// <summary>
-        /// transcribe_data through transcribe_alarm take 42 to 45, which stays below
+        /// transcribe_data through transcribe_text take 42 to 46, which stays below
         /// sound_intensity at 51.
         /// </summary>
         transcribe_start = 41,
@@ -240,6 +250,11 @@ namespace Evritra.Voice.AssistantService
         transcribe_error,
 
         transcribe_alarm,
+
+        /// <summary>
+        /// Result of a text translation, matched to its request by dialog id.
+        /// </summary>
+        transcribe_text,
 
         sound_intensity = 51,
 
@@ -334,7 +349,7 @@ namespace Evritra.Voice.AssistantService
     /// <summary>
     ///The event handler of speech engine
     /// </summary>
-    public delegate void RecognizeCallback(RecognizeEventType evt, [MarshalAs(UnmanagedType.LPWStr), Out]string result, int value);
+    public delegate void RecognizeCallback(RecognizeEventType evt, [MarshalAs(UnmanagedType.LPWStr)]string result, int value);
 
     /// <summary>
     ///TTS Event callback

@@ -1,9 +1,7 @@
 using Evritra.Voice.Common;
 using Evritra.Voice.DataModels;
 using Evritra.Voice.Message;
-using Evritra.Voice.Service.SkillModules;
 using System;
-using System.Speech.Recognition;
 using System.Speech.Synthesis;
 
 namespace Evritra.Voice.AssistantService

@@ -2,6 +2,7 @@ using Evritra.Voice.Common;
 using System;
 using System.Runtime.InteropServices;
 using System.Security;
+using System.Text;
 
 namespace Evritra.Voice.AssistantService
 {
@@ -19,7 +20,8 @@ namespace Evritra.Voice.AssistantService
         /// </summary>
         [DllImport("VoiceCore.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
         [DefaultDllImportSearchPaths(DllImportSearchPath.SafeDirectories)]
-        public static extern bool InitRecognition(RecognizeCallback callback, string appName, uint modules, string epRegion, string language, string servType,bool enable);
+        public static extern bool InitRecognition(RecognizeCallback callback, string appName, uint modules, string epRegion, string language, string servType,bool enable,
+            string userId, string token, string deviceId, string appId);
 
         [DllImport("VoiceCore.dll", CallingConvention = CallingConvention.Cdecl)]
         [DefaultDllImportSearchPaths(DllImportSearchPath.SafeDirectories)]
@@ -72,7 +74,7 @@ namespace Evritra.Voice.AssistantService
 
         [DllImport("VoiceCore.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         [DefaultDllImportSearchPaths(DllImportSearchPath.SafeDirectories)]
-        public static extern RECOGNITION_ERRORCODE TranscribeText( string srcLanguage, string dstLanguage, string translateText);
+        public static extern bool TranscribeText( string srcLanguage, string dstLanguage, string translateText, [Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder dialogID, int dialogIDLen);
 
         [DllImport("VoiceCore.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         [DefaultDllImportSearchPaths(DllImportSearchPath.SafeDirectories)]

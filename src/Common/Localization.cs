@@ -6,6 +6,7 @@ namespace Evritra.Voice.Localization.Service
     public static class StringResources
     {
         public const string LVA_SERVICE_VSIDISCONNECT_ERROR = "语音服务连接已断开，请检查网络后重试";
+        public const string LVA_SERVICE_FUNCTION_DISABLED = "语音助手功能已关闭";
         public const string COGNITION_PROCESS_TIMEOUT = "处理超时，请稍后再试";
 
         public const string TRANSLATION_ERROR = "翻译出错了";

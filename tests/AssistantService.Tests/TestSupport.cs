@@ -28,7 +28,8 @@ namespace Evritra.Voice.Tests
             probe.Start();
             Port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            File.WriteAllText(Path.Combine(DataFolder, "LVAD.ini"), "[message]\nhost=localhost\nport=" + Port + "\n");
+            File.WriteAllText(Path.Combine(DataFolder, "LVAD.ini"), "[message]\nhost=localhost\nport=" + Port
+                + "\n[voice]\nenabled=1\ncomponents=15\nendpoint=cn\nlanguage=zh-CN\nservertype=prod\nendpointlist=zh-CN:中文|en-US:English\n");
             NativeWrapper.InitNativeConfig(DataFolder, "LVAD", LogLevel.Debug, "test");
         }
     }

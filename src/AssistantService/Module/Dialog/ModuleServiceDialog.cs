@@ -68,10 +68,10 @@ namespace Evritra.Voice.AssistantService.Module.Dialog
         /// <param name="data">data</param>
         public override ProcessResult ProcessSemantic(ServiceType type, string semantic, string text, object data)
         {
-            // Any other service type is returned as TypeNotMatched rather than as an error.
+            // Any other service type is returned as PROCESS_NONE rather than as an error.
             if (type != ServiceType.Chat)
             {
-                return ProcessResult.TypeNotMatched;
+                return ProcessResult.PROCESS_NONE;
             }
 
             try
@@ -80,7 +80,7 @@ namespace Evritra.Voice.AssistantService.Module.Dialog
                 if (null == jObject)
                 {
                     Logger.Instance.Error(ClassName, "ProcessSemantic", "jObject=null");
-                    return ProcessResult.HandleError;
+                    return ProcessResult.PROCESS_FAIL;
                 }
 
                 // The null-conditional accessors give null when "content" is absent, so one check
@@ -89,7 +89,7 @@ namespace Evritra.Voice.AssistantService.Module.Dialog
                 if (null == reply)
                 {
                     Logger.Instance.Error(ClassName, "ProcessSemantic", "reply=null");
-                    return ProcessResult.HandleError;
+                    return ProcessResult.PROCESS_FAIL;
                 }
 
                 // 检查是否是唤醒词重复响应
@@ -133,7 +133,7 @@ namespace Evritra.Voice.AssistantService.Module.Dialog
                 // A null url and an empty url both fall back to the local dialog path.
                 if (string.IsNullOrEmpty(jToken?.ToString()))
                 {
-                    ret = DialogManager.Instance.AddDialog(reply, isVoice: false, bAutoDisplay:false);
+                    ret = DialogManager.Instance.AddDialog(reply, false);
                 }
                 else
                 {
@@ -151,15 +151,15 @@ namespace Evritra.Voice.AssistantService.Module.Dialog
                     ret = ServerMessageController.Instance.SendMessage(body, ClientType.Assistant);
 
                 }
-                // A false return from either AddDialog or SendMessage is reported as HandleError.
-                return  ret ? ProcessResult.Success : ProcessResult.HandleError;
+                // A false return from either AddDialog or SendMessage is reported as PROCESS_FAIL.
+                return  ret ? ProcessResult.PROCESS_SUCCESS : ProcessResult.PROCESS_FAIL;
             }
             catch(Exception e)
             {
                 // Parse failures in the semantic JSON end up here, so malformed input gives
-                // HandleError instead of an exception.
+                // PROCESS_FAIL instead of an exception.
                 Logger.Instance.Error(ClassName, "ProcessSemantic", "Exception: {0}", e.Message);
-                return ProcessResult.HandleError;
+                return ProcessResult.PROCESS_FAIL;
             }
         }
     }

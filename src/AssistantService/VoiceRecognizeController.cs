@@ -2,23 +2,20 @@ using System;
 using System.Collections.Generic;
 using System.Net.NetworkInformation;
 using System.Text;
-using Evritra.Voice.AIMeetingManagerEngine.Module.Payment;
-using Evritra.Voice.AIMeetingManagerEngine.Setting;
+using Evritra.Voice.AssistantService.Module.Payment;
+using Evritra.Voice.AssistantService.Notes;
+using Evritra.Voice.AssistantService.Setting;
 using Evritra.Voice.Common;
-using Evritra.Voice.DataModels.Payment;
 using Evritra.Voice.DataModels.UI;
 using Evritra.Voice.Localization.Service;
+using Evritra.Voice.VoiceEngine;
 using Newtonsoft.Json.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using Evritra.Voice.AIMeetingManagerEngine.Module.VoiceInput;
-using Evritra.Voice.AIMeetingManagerEngine.Module.Subtitle;
-using Evritra.Voice.AIMeetingManagerEngine.Module.VoiceTranslation;
-using Evritra.Voice.AIMeetingManagerEngine.Module.NotesVTT;
 
-namespace Evritra.Voice.AIMeetingManagerEngine
+namespace Evritra.Voice.AssistantService
 {
     public class VoiceRecognizeController
     {
@@ -48,6 +45,8 @@ namespace Evritra.Voice.AIMeetingManagerEngine
         private RecognizeEngine recognitionEngine = RecognizeEngine.VSI;
 
         private RecognizeCallback _myCallback = null;
+
+        private TTSCallback _speechCallback = null;
 
         private VoiceRecognizeController()
         {
@@ -158,7 +157,7 @@ namespace Evritra.Voice.AIMeetingManagerEngine
 
             string serType = null;
             string transcribeId = null;
-            if(Evritra.Voice.AIMeetingManagerEngine.Setting.VoicePropertyManager.Instance.GetVoiceToTextServiceInfo(srcLanguage, dstLanguage, ref serType, ref transcribeId))
+            if(Evritra.Voice.AssistantService.Setting.VoicePropertyManager.Instance.GetVoiceToTextServiceInfo(srcLanguage, dstLanguage, ref serType, ref transcribeId))
             {
                 if (serType != null && transcribeId != null)
                 {
@@ -173,12 +172,12 @@ namespace Evritra.Voice.AIMeetingManagerEngine
 
                     if(type != TRANSCRIBE_TYPE.TRANSCRIBE_TYPE_UNKNOWN)
                     {
-                        return VSIEngineController.TranscribeStart((uint)inputSource, (uint)type, transcribeId, srcLanguage, dstLanguage, savingPathname, userParam);
+                        return VSIEngineController.TranscribeStart((uint)inputSource, (uint)type, transcribeId, srcLanguage, dstLanguage, savingPathname, userParam) == RECOGNITION_ERRORCODE.ERR_SUCCESS;
                     }
                 }
             }
 
-            return VSIEngineController.TranscribeStart((uint)inputSource, (uint)TRANSCRIBE_TYPE.TRANSCRIBE_TYPE_ASR, "10000", srcLanguage, dstLanguage, savingPathname, userParam);
+            return VSIEngineController.TranscribeStart((uint)inputSource, (uint)TRANSCRIBE_TYPE.TRANSCRIBE_TYPE_ASR, "10000", srcLanguage, dstLanguage, savingPathname, userParam) == RECOGNITION_ERRORCODE.ERR_SUCCESS;
         }
 
         /// <summary>
@@ -192,7 +191,7 @@ namespace Evritra.Voice.AIMeetingManagerEngine
 
             string serType = null;
             string transcribeId = null;
-            if (Evritra.Voice.AIMeetingManagerEngine.Setting.VoicePropertyManager.Instance.GetVoiceToTextServiceInfo(srcLanguage, dstLanguage, ref serType, ref transcribeId))
+            if (Evritra.Voice.AssistantService.Setting.VoicePropertyManager.Instance.GetVoiceToTextServiceInfo(srcLanguage, dstLanguage, ref serType, ref transcribeId))
             {
                 TRANSCRIBE_TYPE type = TRANSCRIBE_TYPE.TRANSCRIBE_TYPE_UNKNOWN;
                 if (serType == "transcribe")
@@ -206,11 +205,11 @@ namespace Evritra.Voice.AIMeetingManagerEngine
 
                 if (type != TRANSCRIBE_TYPE.TRANSCRIBE_TYPE_UNKNOWN)
                 {
-                    return VSIEngineController.TranscribeFile((uint)type, transcribeId, srcLanguage, dstLanguage, targetFile, 4);
+                    return VSIEngineController.TranscribeFile((uint)type, transcribeId, srcLanguage, dstLanguage, targetFile, 4) == RECOGNITION_ERRORCODE.ERR_SUCCESS;
                 }
             }
 
-            return VSIEngineController.TranscribeFile((uint)TRANSCRIBE_TYPE.TRANSCRIBE_TYPE_ASR, "1000", srcLanguage, dstLanguage, targetFile, 4);
+            return VSIEngineController.TranscribeFile((uint)TRANSCRIBE_TYPE.TRANSCRIBE_TYPE_ASR, "1000", srcLanguage, dstLanguage, targetFile, 4) == RECOGNITION_ERRORCODE.ERR_SUCCESS;
 
         }
 
@@ -350,7 +349,49 @@ namespace Evritra.Voice.AIMeetingManagerEngine
             // The ticket is masked in the log: it shows as "***" when present and as empty
             // otherwise.
             Logger.Instance.Info(ClassName, "UpdateEvritraIdStatus", "id=" + id + ", ticket=" + (string.IsNullOrEmpty(ticket) ? "" : "***") + ", deviceid="+ deviceid+", appid=" + appid);
-            VSIEngineController.UpdateVSIAccountA(id, ticket, deviceid, appid);
+            VSIEngineController.UpdateVSIAccount(id, ticket, deviceid, appid);
+        }
+
+        /// <summary>
+        /// Starts listening; the expiries are in milliseconds, 0 leaves them to the engine.
+        /// </summary>
+        public bool RecognizeStart(ACTIVATION_TYPE activation, ushort speechExpire = 0, ushort silenceExpire = 0)
+        {
+            if (!_isInited) return false;
+            return VSIEngineController.RecognizeStart(activation, speechExpire, silenceExpire) == RECOGNITION_ERRORCODE.ERR_SUCCESS;
+        }
+
+        public bool StopSession(bool isQuitSession)
+        {
+            if (!_isInited) return false;
+            return VSIEngineController.RecognizeStop(isQuitSession);
+        }
+
+        public bool SpeechText(string text, TTSCallback callback)
+        {
+            return TextSpeechController.Instance.Speech(text, callback);
+        }
+
+        /// <summary>
+        /// The callback hears the engine's own speech; it is kept here while the engine holds it.
+        /// </summary>
+        public bool SetSpeechCallback(TTSCallback callback)
+        {
+            _speechCallback = callback;
+            return TextSpeechController.Instance.SetCallback(callback);
+        }
+
+        /// <summary>
+        /// Multi-round voice is kept in the profile ([voice] multiround, 1 or 0); off by default.
+        /// </summary>
+        public bool GetMultiRoundVoice()
+        {
+            return NativeWrapper.ReadProfile("voice", "multiround", 8) == "1";
+        }
+
+        public bool SetMultiRoundVoice(bool enable)
+        {
+            return NativeWrapper.WriteProfile("voice", "multiround", enable ? "1" : "0");
         }
 
         private static string GetTranscribeTextDialogID(IntPtr ptrString)
@@ -521,7 +562,7 @@ namespace Evritra.Voice.AIMeetingManagerEngine
                                 {
                                 }
                                 string vioceInput_Error_Message = VoiceInputErrorMsgMapping(voice_input_error);
-                                VoiceInputStatusManager.Instance.SetStatus(evt, errorMsg: vioceInput_Error_Message, errorCode: voice_input_error);
+                                VoiceInputStatusManager.Instance.SetStatus(evt, null, vioceInput_Error_Message, voice_input_error);
                             }
                             else if (value == (int)InputSourceType.INPUT_SOURCE_SPEAKER)
                             {
@@ -538,7 +579,7 @@ namespace Evritra.Voice.AIMeetingManagerEngine
                                 {
                                 }
                                 string voiceTransaction_Error_Message = TranslationErrorMsgMapping(voice_transaction_error);
-                                VoiceTranslationStatusManager.Instance.SetStatus(evt, errorMsg: voiceTransaction_Error_Message, errorCode: voice_transaction_error);
+                                VoiceTranslationStatusManager.Instance.SetStatus(evt, null, voiceTransaction_Error_Message, voice_transaction_error);
                             }
                             else if (value == (int)InputSourceType.INPUT_SOURCE_SUBTITLE)
                             {
@@ -555,7 +596,7 @@ namespace Evritra.Voice.AIMeetingManagerEngine
                                 {
                                 }
                                 string voiceSubtitle_Error_Message = TranslationErrorMsgMapping(voice_subtitle_error);
-                                VoiceSubtitleStatusManager.Instance.SetStatus(evt, errorMsg: voiceSubtitle_Error_Message, errorCode: voice_subtitle_error);
+                                VoiceSubtitleStatusManager.Instance.SetStatus(evt, null, voiceSubtitle_Error_Message, voice_subtitle_error);
                             }
                             else if (value == 5)
                             {
@@ -572,7 +613,7 @@ namespace Evritra.Voice.AIMeetingManagerEngine
                                 {
                                 }
                                 string voiceSubtitle_Error_Message = TranslationErrorMsgMapping(voice_subtitle_error);
-                                NotesVTTStatusManager.Instance.SetStatus(evt, errorMsg: voiceSubtitle_Error_Message, errorCode: voice_subtitle_error);
+                                NotesVTTStatusManager.Instance.SetStatus(evt, null, voiceSubtitle_Error_Message, voice_subtitle_error);
                             }
                             break;
                         // Alarms are not routed for value 5, so NotesVTT receives no alarm status.
