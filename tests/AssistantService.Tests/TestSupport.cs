@@ -1,13 +1,17 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using Evritra.Voice.AssistantService;
 using Evritra.Voice.Common;
 using Evritra.Voice.Message;
 using Newtonsoft.Json.Linq;
+using Xunit;
 
 namespace Evritra.Voice.Tests
 {
@@ -18,12 +22,14 @@ namespace Evritra.Voice.Tests
     {
         public static readonly string DataFolder = Path.Combine(Path.GetTempPath(), "lvad-tests-" + Guid.NewGuid().ToString("N"));
         public static readonly int Port;
+        public static readonly string HotKeyFifo = Path.Combine(DataFolder, "hotkey.fifo");
 
         static TestEnvironment()
         {
             Directory.CreateDirectory(DataFolder);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(DataFolder, "registry"));
             Environment.SetEnvironmentVariable("HOME", DataFolder);
+            Environment.SetEnvironmentVariable("NATIVEHELPER_FIFO", HotKeyFifo);
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             Port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -91,6 +97,24 @@ namespace Evritra.Voice.Tests
             return client;
         }
 
+        /// <summary>
+        /// Drops what was received so far.
+        /// </summary>
+        public void Drain()
+        {
+            while (_received.TryTake(out _))
+            {
+            }
+        }
+
+        /// <summary>
+        /// The message text of a received line, parsed.
+        /// </summary>
+        public static JObject Message(JObject line)
+        {
+            return JObject.Parse(line["Message"].ToString());
+        }
+
         public void Send(ushort serialnum, string message, bool reply = false)
         {
             var line = new JObject { { "Serialnum", serialnum }, { "Message", message } };
@@ -121,6 +145,71 @@ namespace Evritra.Voice.Tests
         public void Dispose()
         {
             _tcp.Close();
+        }
+    }
+
+    /// <summary>
+    /// The running service, as the ServiceBase starts it, with a client of every type connected.
+    /// </summary>
+    public sealed class ServiceFixture : IDisposable
+    {
+        private readonly Dictionary<ClientType, TestClient> _clients = new Dictionary<ClientType, TestClient>();
+
+        public ServiceFixture()
+        {
+            WinServiceController.Instance.Initial(null, TestEnvironment.DataFolder);
+            VoiceServiceController.Instance.Initial();
+            foreach (ClientType type in Enum.GetValues(typeof(ClientType)))
+            {
+                _clients[type] = TestClient.Connect(type);
+            }
+        }
+
+        public TestClient this[ClientType type]
+        {
+            get { return _clients[type]; }
+        }
+
+        /// <summary>
+        /// Waits for what is under way, then drops what every client received, so a test reads
+        /// only what it causes.
+        /// </summary>
+        public void Drain()
+        {
+            Thread.Sleep(300);
+            foreach (var client in _clients.Values)
+            {
+                client.Drain();
+            }
+        }
+
+        public void Dispose()
+        {
+            foreach (var client in _clients.Values)
+            {
+                client.Dispose();
+            }
+            VoiceServiceController.Instance.Uninitial();
+            WinServiceController.Instance.Uninitial();
+        }
+    }
+
+    [CollectionDefinition("Service")]
+    public class ServiceCollection : ICollectionFixture<ServiceFixture>
+    {
+    }
+
+    /// <summary>
+    /// Plays the engine's own part through the VoiceCore stand-in's extra export.
+    /// </summary>
+    public static class Engine
+    {
+        [DllImport("VoiceCore.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        private static extern void RaiseEngineEvent(int evt, string message, int value);
+
+        public static void Raise(RecognizeEventType evt, string message = null, int value = 0)
+        {
+            RaiseEngineEvent((int)evt, message, value);
         }
     }
 }
