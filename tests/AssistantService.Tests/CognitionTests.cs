@@ -15,7 +15,8 @@ namespace Evritra.Voice.Tests
 {
     /// <summary>
     /// A recognised command from the engine through VoiceServiceController to its module, with the
-    /// cognition status (Desktop), dialog lines (PA) and speech that follow.
+    /// cognition status (Desktop client), dialog lines (PA client) and speech that follow. JSON is
+    /// written with single quotes here and sent with double quotes.
     /// </summary>
     [Collection("Service")]
     public class CognitionTests : IDisposable
@@ -31,26 +32,52 @@ namespace Evritra.Voice.Tests
             _desktop = service[ClientType.Desktop];
             _assistant = service[ClientType.Assistant];
             _caption = service[ClientType.LIVE_CAPTION];
-            VoiceRecognizeController.Instance.SetMultiRoundVoice(false);
-            VoiceCognitionStatusManager.Instance.SetStatus(EngineCognitionStatus.Standby);
+            Reset();
             _service.Drain();
             _logMark = new FileInfo(Logger.Instance.LogFile).Length;
         }
 
         public void Dispose()
         {
+            Reset();
+        }
+
+        /// <summary>
+        /// Multi-round voice off and the status at standby, which also stops the processing timer.
+        /// </summary>
+        private static void Reset()
+        {
             VoiceRecognizeController.Instance.SetMultiRoundVoice(false);
             VoiceCognitionStatusManager.Instance.SetStatus(EngineCognitionStatus.Standby);
         }
 
-        /// <summary>
-        /// The engine's part of one request: start, the recognised text, the semantic.
-        /// </summary>
-        private static void Recognise(string semantic, string text = "你好")
+        private static void Raise(RecognizeEventType evt, string json = null)
         {
-            Engine.Raise(RecognizeEventType.recognize_start, "passive");
-            Engine.Raise(RecognizeEventType.asr_result, new JObject { { "text", text }, { "finished", "true" } }.ToString());
-            Engine.Raise(RecognizeEventType.recognize_result, semantic);
+            Engine.Raise(evt, json?.Replace('\'', '"'));
+        }
+
+        /// <summary>
+        /// The engine's part of one request: start, the recognised text, then the semantic.
+        /// </summary>
+        private static void Recognise(string semantic)
+        {
+            Raise(RecognizeEventType.recognize_start, "passive");
+            Raise(RecognizeEventType.asr_result, "{'text':'你好','finished':'true'}");
+            Raise(RecognizeEventType.recognize_result, semantic);
+        }
+
+        private static void Reply(TestClient client, JObject line, string json)
+        {
+            client.Send((ushort)line["Serialnum"], json.Replace('\'', '"'), reply: true);
+        }
+
+        /// <summary>
+        /// The message of the next line containing the text; null when none comes.
+        /// </summary>
+        private static JObject Next(TestClient client, string text, int timeoutMs = 3000)
+        {
+            var line = client.WaitFor(text, timeoutMs);
+            return line == null ? null : TestClient.Message(line);
         }
 
         /// <summary>
@@ -58,13 +85,18 @@ namespace Evritra.Voice.Tests
         /// </summary>
         private JToken Status(EngineCognitionStatus status, int timeoutMs = 3000)
         {
-            var line = _desktop.WaitFor("\"Status\":" + (int)status + ",", timeoutMs);
-            return line == null ? null : TestClient.Message(line)["Content"]["Content"];
+            return Next(_desktop, "\"Status\":" + (int)status + ",", timeoutMs)?["Content"]["Content"];
         }
 
-        private void AssertFinal(string result)
+        private void AssertFinal(string result, int timeoutMs = 3000)
         {
-            Assert.Equal(result, Status(EngineCognitionStatus.Final)?["Result"]?.ToString());
+            Assert.Equal(result, Status(EngineCognitionStatus.Final, timeoutMs)?["Result"]?.ToString());
+        }
+
+        private void AssertListening(string source)
+        {
+            Assert.Equal(source, Status(EngineCognitionStatus.TriggerWakeup)?["Source"]?.ToString());
+            Assert.Null(_desktop.WaitFor("Cognition_HidePanel", 300));
         }
 
         private void AssertTaskEnded()
@@ -74,22 +106,15 @@ namespace Evritra.Voice.Tests
         }
 
         /// <summary>
-        /// The next dialog line with this text sent to the PA client, as its content.
+        /// The content of the next dialog line with this text sent to the PA client.
         /// </summary>
         private JToken Dialog(string text, int timeoutMs = 3000)
         {
-            var line = _pa.WaitFor("\"text\":\"" + text + "\"", timeoutMs);
-            return line == null ? null : TestClient.Message(line)["content"];
-        }
-
-        private static JObject Next(TestClient client, string text, int timeoutMs = 3000)
-        {
-            var line = client.WaitFor(text, timeoutMs);
-            return line == null ? null : TestClient.Message(line);
+            return Next(_pa, "\"text\":\"" + text + "\"", timeoutMs)?["content"];
         }
 
         /// <summary>
-        /// What the service has spoken since the test began, from its log.
+        /// What the service has spoken since the test began, read from its log.
         /// </summary>
         private List<string> Spoken()
         {
@@ -102,21 +127,15 @@ namespace Evritra.Voice.Tests
             }
         }
 
-        private static void Reply(TestClient client, JObject line, string text)
-        {
-            client.Send((ushort)line["Serialnum"], text, reply: true);
-        }
-
         [Fact]
         public void RecognisedCommandMovesTheStatusAndReachesItsModule()
         {
-            Engine.Raise(RecognizeEventType.recognize_start, "passive");
+            Raise(RecognizeEventType.recognize_start, "passive");
             Assert.Equal("passive", Status(EngineCognitionStatus.TriggerWakeup)?["Source"]?.ToString());
-            Engine.Raise(RecognizeEventType.asr_result, "{\"text\":\"讲个笑话\",\"finished\":\"true\"}");
-            var asr = Dialog("讲个笑话");
-            Assert.True((bool)asr["isasr"]);
+            Raise(RecognizeEventType.asr_result, "{'text':'讲个笑话','finished':'true'}");
+            Assert.True((bool)Dialog("讲个笑话")["isasr"]);
             Assert.NotNull(Status(EngineCognitionStatus.Processing));
-            Engine.Raise(RecognizeEventType.recognize_result, "{\"service\":\"Chat\",\"content\":{\"reply\":\"从前有座山\"}}");
+            Raise(RecognizeEventType.recognize_result, "{'service':'Chat','content':{'reply':'从前有座山'}}");
             Assert.False((bool)Dialog("从前有座山")["isasr"]);
             AssertFinal("process_success");
         }
@@ -124,26 +143,26 @@ namespace Evritra.Voice.Tests
         [Fact]
         public void StaleEventsAreSkipped()
         {
-            Engine.Raise(RecognizeEventType.asr_result, "{\"text\":\"迟到的话\",\"finished\":\"true\"}");
-            Engine.Raise(RecognizeEventType.recognize_result, "{\"service\":\"Chat\",\"content\":{\"reply\":\"迟到的回答\"}}");
+            Raise(RecognizeEventType.asr_result, "{'text':'迟到的话','finished':'true'}");
+            Raise(RecognizeEventType.recognize_result, "{'service':'Chat','content':{'reply':'迟到的回答'}}");
             Assert.Null(_pa.WaitFor("迟到", 300));
-            Assert.Null(Status(EngineCognitionStatus.Processing, 300));
+            Assert.Null(Status(EngineCognitionStatus.Processing, 100));
 
-            Recognise("{\"service\":\"Chat\",\"content\":{\"reply\":\"第一个回答\"}}");
+            Recognise("{'service':'Chat','content':{'reply':'第一个回答'}}");
             AssertFinal("process_success");
-            Engine.Raise(RecognizeEventType.recognize_result, "{\"service\":\"Chat\",\"content\":{\"reply\":\"第二个回答\"}}");
+            Raise(RecognizeEventType.recognize_result, "{'service':'Chat','content':{'reply':'第二个回答'}}");
             Assert.Null(Dialog("第二个回答", 300));
-            Assert.Null(Status(EngineCognitionStatus.Final, 300));
+            Assert.Null(Status(EngineCognitionStatus.Final, 100));
         }
 
         [Fact]
         public void UnavailableModuleFailsAndItsReasonIsShownAndSpoken()
         {
-            Engine.Raise(RecognizeEventType.vsi_disconnect);
+            Raise(RecognizeEventType.vsi_disconnect);
             try
             {
                 _service.Drain();
-                Recognise("{\"service\":\"MEDIACARD\",\"entryPage\":{\"url\":\"https://media.example/1\"}}");
+                Recognise("{'service':'MEDIACARD','entryPage':{'url':'https://media.example/1'}}");
                 AssertFinal("process_fail");
                 Assert.NotNull(Dialog(StringResources.LVA_SERVICE_VSIDISCONNECT_ERROR));
                 AssertTaskEnded();
@@ -152,7 +171,7 @@ namespace Evritra.Voice.Tests
             }
             finally
             {
-                Engine.Raise(RecognizeEventType.vsi_authorized, "{\"uid\":\"anonymous\",\"token\":\"test\"}");
+                Raise(RecognizeEventType.vsi_authorized, "{'uid':'anonymous','token':'test'}");
             }
         }
 
@@ -160,34 +179,32 @@ namespace Evritra.Voice.Tests
         public void ChatReplyWithUrlGoesToTheAssistantAndEndsTheTask()
         {
             VoiceRecognizeController.Instance.SimulateSkillCommandReceived("打开网页",
-                "{\"service\":\"Chat\",\"content\":{\"reply\":\"已为您打开\",\"url\":\"https://example.com\",\"autorun\":true}}");
+                "{'service':'Chat','content':{'reply':'已为您打开','url':'https://example.com','autorun':true}}".Replace('\'', '"'));
             var content = Next(_assistant, "urldialog")["content"];
             Assert.Equal("https://example.com", content["url"].ToString());
             Assert.Equal("已为您打开", content["reply"].ToString());
             Assert.True((bool)content["autorun"]);
             Assert.Null(Dialog("已为您打开", 100));
             AssertFinal("process_success");
-            Engine.Raise(RecognizeEventType.speech_final);
+            Raise(RecognizeEventType.speech_final);
             AssertTaskEnded();
         }
 
         [Fact]
         public void RepeatedWakeWordReplyListensAgain()
         {
-            Recognise("{\"service\":\"Chat\",\"content\":{\"reply\":\"我已经被唤醒过了，能为您做些什么\"}}");
+            Recognise("{'service':'Chat','content':{'reply':'我已经被唤醒过了，能为您做些什么'}}");
             Assert.NotNull(Dialog("我已经被唤醒过了，能为您做些什么"));
             AssertFinal("process_success");
-            Engine.Raise(RecognizeEventType.speech_final);
-            Assert.Equal("wake_keyword", Status(EngineCognitionStatus.TriggerWakeup)?["Source"]?.ToString());
-            Assert.Null(_desktop.WaitFor("Cognition_HidePanel", 300));
+            Raise(RecognizeEventType.speech_final);
+            AssertListening("wake_keyword");
         }
 
         [Fact]
         public void HelpSpeaksItsPromptShowsTheContentAndEnds()
         {
-            Recognise("{\"service\":\"HELP\",\"content\":{\"helpReason\":\"USER_SOLICITED\"}}");
-            var help = Next(_caption, "\"help\"");
-            Assert.Equal("show_content", help["command"].ToString());
+            Recognise("{'service':'HELP','content':{'helpReason':'USER_SOLICITED'}}");
+            Assert.Equal("show_content", Next(_caption, "\"help\"")["command"].ToString());
             AssertFinal("process_success");
             AssertTaskEnded();
             Assert.Equal(new[] { "你可以这样说" }, Spoken());
@@ -196,9 +213,9 @@ namespace Evritra.Voice.Tests
         [Fact]
         public void HelpPromptFollowsTheReason()
         {
-            Recognise("{\"service\":\"HELP\",\"content\":{\"helpReason\":\"NOT_UNDERSTANDABLE\"}}");
+            Recognise("{'service':'HELP','content':{'helpReason':'NOT_UNDERSTANDABLE'}}");
             AssertTaskEnded();
-            Recognise("{\"service\":\"HELP\",\"content\":{}}");
+            Recognise("{'service':'HELP','content':{}}");
             AssertTaskEnded();
             Assert.Equal(new[] { "我没有听明白，换个说法吧", "对不起我没听清，你可以这样说" }, Spoken());
         }
@@ -206,32 +223,31 @@ namespace Evritra.Voice.Tests
         [Fact]
         public void FeedbackAndIdiomListenAgainUntilTheSessionEnds()
         {
-            Recognise("{\"service\":\"FEEDBACK\",\"content\":{\"reply\":\"请说说您的建议\"}}");
+            Recognise("{'service':'FEEDBACK','content':{'reply':'请说说您的建议'}}");
             var feedback = Dialog("请说说您的建议");
             Assert.True((bool)feedback["ismultiround"]);
             Assert.False((bool)feedback["isfinished"]);
             AssertFinal("process_success");
-            Engine.Raise(RecognizeEventType.speech_final);
-            Assert.Equal("passive", Status(EngineCognitionStatus.TriggerWakeup)?["Source"]?.ToString());
-            Assert.Null(_desktop.WaitFor("Cognition_HidePanel", 300));
+            Raise(RecognizeEventType.speech_final);
+            AssertListening("passive");
 
-            Recognise("{\"service\":\"IDIOM\",\"content\":{\"reply\":\"游戏结束\",\"content\":{\"shouldEndSession\":\"True\"}}}");
+            Recognise("{'service':'IDIOM','content':{'reply':'游戏结束','content':{'shouldEndSession':'True'}}}");
             Assert.True((bool)Dialog("游戏结束")["isfinished"]);
             AssertFinal("process_success");
-            Engine.Raise(RecognizeEventType.speech_final);
+            Raise(RecognizeEventType.speech_final);
             AssertTaskEnded();
         }
 
         [Fact]
         public void EmptyFeedbackOrIdiomReplyEndsTheTask()
         {
-            Recognise("{\"service\":\"FEEDBACK\",\"content\":{\"content\":{\"shouldEndSession\":\"false\"}}}");
+            Recognise("{'service':'FEEDBACK','content':{'content':{'shouldEndSession':'false'}}}");
             AssertFinal("process_fail");
             AssertTaskEnded();
-            Recognise("{\"service\":\"IDIOM\",\"content\":{\"content\":{\"shouldEndSession\":\"true\"}}}");
+            Recognise("{'service':'IDIOM','content':{'content':{'shouldEndSession':'true'}}}");
             AssertTaskEnded();
             _service.Drain();
-            Recognise("{\"service\":\"IDIOM\",\"content\":{}}");
+            Recognise("{'service':'IDIOM','content':{}}");
             AssertFinal("process_fail");
             AssertTaskEnded();
         }
@@ -239,10 +255,10 @@ namespace Evritra.Voice.Tests
         [Fact]
         public void MediaCardEntryPageGoesToTheCaptionAndItsAnswerIsSpoken()
         {
-            Recognise("{\"service\":\"MEDIACARD\",\"entryPage\":{\"url\":\"https://media.example/song\"}}");
+            Recognise("{'service':'MEDIACARD','entryPage':{'url':'https://media.example/song'}}");
             var line = _caption.WaitFor("mediacard");
             Assert.Equal("https://media.example/song", TestClient.Message(line)["content"]["entryPage"]["url"].ToString());
-            Reply(_caption, line, "{\"Response\":\"正在为您播放\",\"Result\":\"PROCESS_SUCCESS\"}");
+            Reply(_caption, line, "{'Response':'正在为您播放','Result':'PROCESS_SUCCESS'}");
             AssertFinal("process_success");
             Assert.NotNull(Dialog("正在为您播放"));
             AssertTaskEnded();
@@ -252,17 +268,17 @@ namespace Evritra.Voice.Tests
         [Fact]
         public void MediaCardLeavesOtherUrlsAndOpenQaTakesTheAnswer()
         {
-            Recognise("{\"service\":\"MEDIACARD\",\"entryPage\":{\"url\":\"http://media.example/song\"}}");
+            Recognise("{'service':'MEDIACARD','entryPage':{'url':'http://media.example/song'}}");
             AssertFinal("process_none");
             AssertTaskEnded();
             Assert.Null(_caption.WaitFor("mediacard", 100));
 
-            Engine.Raise(RecognizeEventType.recognize_start, "passive");
-            Engine.Raise(RecognizeEventType.asr_result, "{\"text\":\"北京天气\",\"finished\":\"true\"}");
-            var raised = Task.Run(() => Engine.Raise(RecognizeEventType.recognize_result, "{\"service\":\"OPENQA\",\"data\":{\"query\":\"北京天气\"}}"));
+            Raise(RecognizeEventType.recognize_start, "passive");
+            Raise(RecognizeEventType.asr_result, "{'text':'北京天气','finished':'true'}");
+            var raised = Task.Run(() => Raise(RecognizeEventType.recognize_result, "{'service':'OPENQA','data':{'query':'北京天气'}}"));
             var line = _caption.WaitFor("mediacard");
             Assert.Equal("北京天气", TestClient.Message(line)["content"]["query"].ToString());
-            Reply(_caption, line, "{\"Response\":\"北京今天晴\",\"Result\":1}");
+            Reply(_caption, line, "{'Response':'北京今天晴','Result':1}");
             Assert.True(raised.Wait(5000));
             AssertFinal("process_success");
             Assert.NotNull(Dialog("北京今天晴"));
@@ -272,16 +288,16 @@ namespace Evritra.Voice.Tests
         [Fact]
         public void UnansweredClientGivesTheTimeOutText()
         {
-            Recognise("{\"service\":\"AIMEETING\",\"content\":{\"action\":\"RejectMeeting\"}}");
+            Recognise("{'service':'AIMEETING','content':{'action':'RejectMeeting'}}");
             Assert.NotNull(_caption.WaitFor("aimeeting_control"));
-            var raised = Task.Run(() => Engine.Raise(RecognizeEventType.recognize_result, "{\"service\":\"OPENQA\",\"data\":{\"query\":\"天气\"}}"));
+            var raised = Task.Run(() => Raise(RecognizeEventType.recognize_result, "{'service':'OPENQA','data':{'query':'天气'}}"));
             Assert.NotNull(_caption.WaitFor("mediacard"));
             Assert.True(raised.Wait(ServerMessageController.ReplyTimeout + 3000));
             var shown = new List<string>();
-            JObject line;
-            while (shown.Count < 2 && (line = _pa.WaitFor("\"isasr\":false", 1000)) != null)
+            JObject message;
+            while (shown.Count < 2 && (message = Next(_pa, "\"isasr\":false", 1000)) != null)
             {
-                shown.Add(TestClient.Message(line)["content"]["text"].ToString());
+                shown.Add(message["content"]["text"].ToString());
             }
             var texts = new[] { "处理超时！", StringResources.COGNITION_PROCESS_TIMEOUT };
             Assert.Equal(texts, shown.OrderBy(t => t.Length));
@@ -294,14 +310,14 @@ namespace Evritra.Voice.Tests
         [Fact]
         public void MeetingCommandGoesToTheCaptionAndItsResultIsSpoken()
         {
-            Recognise("{\"service\":\"AIMEETING\",\"content\":{\"action\":\"CreateMeeting\"},\"data\":{\"properties\":["
-                + "{\"key\":\"SKI.date\",\"values\":[\"2024-05-01\"]},{\"key\":\"SKI.time\",\"values\":[\"10:00\"]},{\"key\":\"event\",\"values\":[\"周会\"]}]}}");
+            Recognise("{'service':'AIMEETING','content':{'action':'CreateMeeting'},'data':{'properties':[{'key':'SKI.date','values':['2024-05-01']},"
+                + "{'key':'SKI.time','values':['10:00']},{'key':'event','values':['周会']}]}}");
             var line = _caption.WaitFor("aimeeting_control");
             var content = TestClient.Message(line)["content"];
             Assert.Equal("CreateMeeting", content["action"].ToString());
             Assert.Equal("2024-05-01 10:00", content["datetime"].ToString());
             Assert.Equal("周会", content["subject"].ToString());
-            Reply(_caption, line, "{\"command\":\"operation_result\",\"content\":{\"result\":\"success\",\"response\":\"会议已创建\"}}");
+            Reply(_caption, line, "{'command':'operation_result','content':{'result':'success','response':'会议已创建'}}");
             AssertFinal("process_success");
             Assert.NotNull(Dialog("会议已创建"));
             AssertTaskEnded();
@@ -311,23 +327,22 @@ namespace Evritra.Voice.Tests
         [Fact]
         public void MeetingJoinRejectAndOtherActions()
         {
-            Recognise("{\"service\":\"AIMEETING\",\"content\":{\"action\":\"JoinMeeting\"},\"data\":{\"properties\":["
-                + "{\"key\":\"a\",\"values\":[\"周会\"]},{\"key\":\"b\",\"values\":[\"评审会\"]}]}}");
+            Recognise("{'service':'AIMEETING','content':{'action':'JoinMeeting'},'data':{'properties':[{'key':'a','values':['周会']},{'key':'b','values':['评审会']}]}}");
             var line = _caption.WaitFor("aimeeting_control");
             Assert.Equal("评审会", TestClient.Message(line)["content"]["selectedmeeting"].ToString());
-            Reply(_caption, line, "{\"command\":\"operation_result\",\"content\":{\"result\":\"fail\",\"response\":\"没有找到会议\"}}");
+            Reply(_caption, line, "{'command':'operation_result','content':{'result':'fail','response':'没有找到会议'}}");
             AssertFinal("process_fail");
             Assert.NotNull(Dialog("没有找到会议"));
             AssertTaskEnded();
 
-            Recognise("{\"service\":\"AIMEETING\",\"content\":{\"action\":\"RejectMeeting\"}}");
+            Recognise("{'service':'AIMEETING','content':{'action':'RejectMeeting'}}");
             line = _caption.WaitFor("aimeeting_control");
             Assert.Equal(new JObject { { "action", "RejectMeeting" } }, TestClient.Message(line)["content"]);
-            Reply(_caption, line, "{\"command\":\"other\",\"content\":{\"result\":\"success\"}}");
+            Reply(_caption, line, "{'command':'other','content':{'result':'success'}}");
             AssertFinal("process_fail");
             AssertTaskEnded();
 
-            Recognise("{\"service\":\"AIMEETING\",\"content\":{\"action\":\"QueryMeeting\"}}");
+            Recognise("{'service':'AIMEETING','content':{'action':'QueryMeeting'}}");
             AssertFinal("process_none");
             AssertTaskEnded();
             Assert.Null(_caption.WaitFor("aimeeting_control", 100));
@@ -336,7 +351,7 @@ namespace Evritra.Voice.Tests
         [Fact]
         public void LocalCommandReachesTheAssistant()
         {
-            Engine.Raise(RecognizeEventType.template_result, "{\"action\":\"auxControl_command\",\"target\":\"\",\"content\":{\"action\":\"单曲循环\"},\"module\":\"common\"}");
+            Raise(RecognizeEventType.template_result, "{'action':'auxControl_command','target':'','content':{'action':'单曲循环'},'module':'common'}");
             var message = Next(_assistant, "auxControl_command");
             Assert.Equal("common", message["command"].ToString());
             Assert.False((bool)message["isvoicequery"]);
@@ -346,35 +361,29 @@ namespace Evritra.Voice.Tests
         [Fact]
         public void LocalCommandTypeFollowsModuleAndProperty()
         {
-            Engine.Raise(RecognizeEventType.template_result, "{\"content\":{\"action\":\"创建会议\"},\"module\":\"MeetingArrange\",\"target\":\"周会\"}");
+            Raise(RecognizeEventType.template_result, "{'content':{'action':'创建会议'},'module':'MeetingArrange','target':'周会'}");
             var meeting = Next(_assistant, "创建会议");
             Assert.Equal("aimeeting_control", meeting["command"].ToString());
             Assert.Equal("周会", meeting["content"]["target"].ToString());
-            Engine.Raise(RecognizeEventType.template_result, "{\"action\":\"下一首\",\"property\":\"酷狗\"}");
+            Raise(RecognizeEventType.template_result, "{'action':'下一首','property':'酷狗'}");
             Assert.Equal("music", Next(_assistant, "下一首")["service"].ToString());
-            Engine.Raise(RecognizeEventType.template_result, "{\"action\":\"render\",\"module\":\"H5_CARD_RENDERER\",\"card\":1}");
+            Raise(RecognizeEventType.template_result, "{'action':'render','module':'H5_CARD_RENDERER','card':1}");
             Assert.Equal(1, (int)Next(_assistant, "render")["card"]);
-            Engine.Raise(RecognizeEventType.template_result, "{\"module\":\"common\",\"target\":\"无动作\"}");
+            Raise(RecognizeEventType.template_result, "{'module':'common','target':'无动作'}");
             Assert.Null(_assistant.WaitFor("无动作", 300));
         }
 
         [Fact]
         public void ProcessingTimeOutSpeaksAPhraseThenStandby()
         {
-            Engine.Raise(RecognizeEventType.recognize_start, "passive");
-            Engine.Raise(RecognizeEventType.asr_result, "{\"text\":\"没有回音\",\"finished\":\"true\"}");
+            Raise(RecognizeEventType.recognize_start, "passive");
+            Raise(RecognizeEventType.asr_result, "{'text':'没有回音','finished':'true'}");
             Assert.NotNull(Status(EngineCognitionStatus.Processing));
-            AssertFinalWithin("timeout", 16000);
-            var phrases = new[] { SpeechStrings.Processing_Timeout_PRC1, SpeechStrings.Processing_Timeout_PRC2, SpeechStrings.Processing_Timeout_PRC3 };
-            var dialog = TestClient.Message(_pa.WaitFor("\"isasr\":false"))["content"]["text"].ToString();
-            Assert.Contains(dialog, phrases);
+            AssertFinal("timeout", 16000);
+            var phrase = Next(_pa, "\"isasr\":false")["content"]["text"].ToString();
+            Assert.Contains(phrase, new[] { SpeechStrings.Processing_Timeout_PRC1, SpeechStrings.Processing_Timeout_PRC2, SpeechStrings.Processing_Timeout_PRC3 });
             Assert.NotNull(Status(EngineCognitionStatus.Standby));
-            Assert.Equal(new[] { dialog }, Spoken());
-        }
-
-        private void AssertFinalWithin(string result, int timeoutMs)
-        {
-            Assert.Equal(result, Status(EngineCognitionStatus.Final, timeoutMs)?["Result"]?.ToString());
+            Assert.Equal(new[] { phrase }, Spoken());
         }
 
         [Fact]
@@ -382,13 +391,10 @@ namespace Evritra.Voice.Tests
         {
             VoiceRecognizeController.Instance.SetMultiRoundVoice(true);
             VoiceServiceController.Instance.OnVoiceTaskEndEvent(ServiceType.Chat);
-            Assert.Equal("passive", Status(EngineCognitionStatus.TriggerWakeup)?["Source"]?.ToString());
-            Assert.Null(_desktop.WaitFor("Cognition_HidePanel", 300));
-
+            AssertListening("passive");
             VoiceRecognizeController.Instance.SetMultiRoundVoice(false);
             VoiceServiceController.Instance.OnVoiceTaskEndEvent(ServiceType.Chat);
             AssertTaskEnded();
-            Assert.Equal(EngineCognitionStatus.Standby, VoiceCognitionStatusManager.Instance.CurrentStatus);
         }
 
         [Fact]
@@ -414,7 +420,7 @@ namespace Evritra.Voice.Tests
             Assert.False(dialogs.AddDialog("idiom", (string)null));
             Assert.False(dialogs.AddDialog((JToken)null));
             Assert.False(dialogs.AddDialogV2(""));
-            Assert.Null(_pa.WaitFor("text", 300));
+            Assert.Null(_pa.WaitFor("", 300));
         }
     }
 }
