@@ -2,7 +2,8 @@
  * speech, transcription, translation, account, billing). It keeps the callbacks and
  * answers from its own state; it cannot recognise or translate. The engine's own part
  * is played from outside: write lines "<event> <value> <message>" to the FIFO named in
- * VOICECORE_FIFO, or call the export RaiseEngineEvent. */
+ * VOICECORE_FIFO, or call the export RaiseEngineEvent. vsi_connected carries what the engine was
+ * started with, transcribe_start the service it was asked for. */
 #define _GNU_SOURCE
 #include <errno.h>
 #include <fcntl.h>
@@ -283,7 +284,11 @@ int InitRecognition(RecognizeCallback cb, const char *appName, unsigned modules,
     setstr(&g_serv, servType); setstr(&g_user, user); setstr(&g_token, token);
     setstr(&g_device, device); setstr(&g_appid, appId);
     g_init = g_conn = 1; g_sess++;
-    post(0, VSI_CONNECTED, 0, NULL, 0, NULL, 0);
+    char *buf; size_t len; FILE *f = open_memstream(&buf, &len);
+    fprintf(f, "{\"modules\":%u,\"region\":", modules); jstr(f, epRegion);
+    fputs(",\"language\":", f); jstr(f, language); fputs(",\"servType\":", f); jstr(f, servType);
+    fputc('}', f); fclose(f);
+    post(0, VSI_CONNECTED, 0, buf, 0, NULL, 0); free(buf);
     post_auth();
     pthread_mutex_unlock(&mu);
     return 1;
@@ -344,29 +349,40 @@ int RecognizeStop(int isQuitSession)
     return 1;
 }
 
+static char *service_json(unsigned transType, const char16_t *serviceId)   /* caller frees */
+{
+    char *id = u16to8(serviceId), *buf; size_t len; FILE *f = open_memstream(&buf, &len);
+    fprintf(f, "{\"transType\":%u,\"serviceId\":", transType); jstr(f, id); fputc('}', f); fclose(f);
+    free(id);
+    return buf;
+}
+
 int TranscribeStart(unsigned inputSource, unsigned transType, const char16_t *serviceId, const char16_t *src,
                     const char16_t *dst, const char16_t *savingPath, int userParam, const char16_t *inDev,
                     const char16_t *outDev)
 {
-    (void)inputSource; (void)transType; (void)serviceId; (void)src; (void)dst; (void)savingPath; (void)inDev; (void)outDev;
+    (void)inputSource; (void)src; (void)dst; (void)savingPath; (void)inDev; (void)outDev;
+    char *service = service_json(transType, serviceId);
     pthread_mutex_lock(&mu);
     int r = g_init ? ERR_SUCCESS : ERR_NOT_INITIAL;
-    if (g_init) { g_trans = 1; g_transParam = userParam; post(0, TRANSCRIBE_START, userParam, NULL, 0, NULL, 0); }
+    if (g_init) { g_trans = 1; g_transParam = userParam; post(0, TRANSCRIBE_START, userParam, service, 0, NULL, 0); }
     pthread_mutex_unlock(&mu);
+    free(service);
     return r;
 }
 
 int TranscribeFile(unsigned transType, const char16_t *serviceId, const char16_t *src, const char16_t *dst,
                    const char16_t *path, int userParam)
 {
-    (void)transType; (void)serviceId; (void)src; (void)dst;
-    char *p = u16to8(path);
+    (void)src; (void)dst;
+    char *p = u16to8(path), *service = service_json(transType, serviceId);
     int ok = p && access(p, F_OK) == 0;
     free(p);
     pthread_mutex_lock(&mu);
     int r = !g_init ? ERR_NOT_INITIAL : !ok ? ERR_INVAILD_PARAMETER : ERR_SUCCESS;
-    if (r == ERR_SUCCESS) { post(0, TRANSCRIBE_START, userParam, NULL, 0, NULL, 0); post(0, TRANSCRIBE_STOP, userParam, NULL, 0, NULL, 0); }
+    if (r == ERR_SUCCESS) { post(0, TRANSCRIBE_START, userParam, service, 0, NULL, 0); post(0, TRANSCRIBE_STOP, userParam, NULL, 0, NULL, 0); }
     pthread_mutex_unlock(&mu);
+    free(service);
     return r;
 }
 
