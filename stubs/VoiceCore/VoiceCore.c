@@ -2,8 +2,8 @@
  * speech, transcription, translation, account, billing). It keeps the callbacks and
  * answers from its own state; it cannot recognise or translate. The engine's own part
  * is played from outside: write lines "<event> <value> <message>" to the FIFO named in
- * VOICECORE_FIFO, or call the export RaiseEngineEvent. vsi_connected carries what the engine was
- * started with, transcribe_start the service it was asked for. */
+ * VOICECORE_FIFO, or call the export RaiseEngineEvent. vsi_connected carries what the
+ * engine was started with, transcribe_start the service it was asked for. */
 #define _GNU_SOURCE
 #include <errno.h>
 #include <fcntl.h>

@@ -334,19 +334,14 @@ namespace Evritra.Voice.Tests
         {
             string file = Path.Combine(TestEnvironment.DataFolder, "meeting.wav");
             File.WriteAllText(file, "RIFF");
+            Func<Func<bool>, string> service = call => Reported(RecognizeEventType.transcribe_start, () => Assert.True(call())).ToString(Formatting.None);
             try
             {
-                var started = Reported(RecognizeEventType.transcribe_start, () => _engine.TranscribeStart(InputSourceType.INPUT_SOURCE_MIC, "zh-CN", "en-US", null, 0));
-                Assert.Equal("{\"transType\":1,\"serviceId\":\"20001\"}", started.ToString(Formatting.None));
-                started = Reported(RecognizeEventType.transcribe_start, () => _engine.TranscribeStart(InputSourceType.INPUT_SOURCE_MIC, "en-US", "en-US", null, 0));
-                Assert.Equal("{\"transType\":2,\"serviceId\":\"10001\"}", started.ToString(Formatting.None));
-                started = Reported(RecognizeEventType.transcribe_start, () => _engine.TranscribeStart(InputSourceType.INPUT_SOURCE_MIC, "fr-FR", "en-US", null, 0));
-                Assert.Equal("{\"transType\":2,\"serviceId\":\"10000\"}", started.ToString(Formatting.None));
-
-                started = Reported(RecognizeEventType.transcribe_start, () => Assert.True(_engine.TranscribeFile("zh-CN", "en-US", file)));
-                Assert.Equal("{\"transType\":1,\"serviceId\":\"20001\"}", started.ToString(Formatting.None));
-                started = Reported(RecognizeEventType.transcribe_start, () => Assert.True(_engine.TranscribeFile("fr-FR", "en-US", file)));
-                Assert.Equal("{\"transType\":2,\"serviceId\":\"1000\"}", started.ToString(Formatting.None));
+                Assert.Equal("{\"transType\":1,\"serviceId\":\"20001\"}", service(() => _engine.TranscribeStart(InputSourceType.INPUT_SOURCE_MIC, "zh-CN", "en-US", null, 0)));
+                Assert.Equal("{\"transType\":2,\"serviceId\":\"10001\"}", service(() => _engine.TranscribeStart(InputSourceType.INPUT_SOURCE_MIC, "en-US", "en-US", null, 0)));
+                Assert.Equal("{\"transType\":2,\"serviceId\":\"10000\"}", service(() => _engine.TranscribeStart(InputSourceType.INPUT_SOURCE_MIC, "fr-FR", "en-US", null, 0)));
+                Assert.Equal("{\"transType\":1,\"serviceId\":\"20001\"}", service(() => _engine.TranscribeFile("zh-CN", "en-US", file)));
+                Assert.Equal("{\"transType\":2,\"serviceId\":\"1000\"}", service(() => _engine.TranscribeFile("fr-FR", "en-US", file)));
                 Assert.False(_engine.TranscribeFile("zh-CN", "en-US", file + ".missing"));
             }
             finally
