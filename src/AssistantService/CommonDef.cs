@@ -186,9 +186,8 @@ namespace Evritra.Voice.AssistantService
         /// <summary>
         /// Numbered values group events by source: 11 for the keyword trigger, 16 onward for
         /// recognition results, 31 for speech output, 41 for transcription, and 51 and above for
-        /// single events. Unnumbered members
-        /// take the previous value plus one, so an insertion inside a group changes the later codes
-        /// in that group.
+        /// single events. Unnumbered members take the previous value plus one, so an insertion
+        /// inside a group changes the later codes in that group.
         /// </summary>
         voice_start = 18,
 
