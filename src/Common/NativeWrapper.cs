@@ -26,7 +26,7 @@ namespace Evritra.Voice.Common
         /// <summary>
         /// Full path of the profile, &lt;data folder&gt;/&lt;name&gt;.ini.
         /// </summary>
-        public static string ProfilePath { get; private set; }
+        private static string ProfilePath { get; set; }
 
         /// <summary>
         /// Fixes the data folder (appdatapath, or the program's folder when null), the profile and

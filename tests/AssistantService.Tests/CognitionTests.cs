@@ -34,7 +34,7 @@ namespace Evritra.Voice.Tests
             _caption = service[ClientType.LIVE_CAPTION];
             Reset();
             _service.Drain();
-            _logMark = new FileInfo(Logger.Instance.LogFile).Length;
+            _logMark = ServiceLog.Mark();
         }
 
         public void Dispose()
@@ -118,13 +118,9 @@ namespace Evritra.Voice.Tests
         /// </summary>
         private List<string> Spoken()
         {
-            using (var stream = new FileStream(Logger.Instance.LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            {
-                stream.Seek(_logMark, SeekOrigin.Begin);
-                return new StreamReader(stream).ReadToEnd().Split('\n')
-                    .Where(l => l.Contains("TextSpeechController::Speech "))
-                    .Select(l => l.Substring(l.IndexOf(" text=") + 6).TrimEnd('\r')).ToList();
-            }
+            return ServiceLog.Since(_logMark).Split('\n')
+                .Where(l => l.Contains("TextSpeechController::Speech "))
+                .Select(l => l.Substring(l.IndexOf(" text=") + 6).TrimEnd('\r')).ToList();
         }
 
         [Fact]

@@ -78,17 +78,6 @@ namespace Evritra.Voice.Tests
             return JObject.Parse(reported);
         }
 
-        /// <summary>
-        /// Whether the service's log holds the text; read without disturbing its writes.
-        /// </summary>
-        private static bool Logged(string text)
-        {
-            using (var log = new FileStream(Path.Combine(TestEnvironment.DataFolder, "LVAD.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            {
-                return new StreamReader(log).ReadToEnd().Contains(text);
-            }
-        }
-
         private static void SignIn(string user, string token)
         {
             NativeWrapper.WriteProfile("evritraid", "userid", user);
@@ -191,7 +180,7 @@ namespace Evritra.Voice.Tests
                 SendProperty("Property_Set", "Property_Speaker", new SettingOptionItem(null, "xmeng", null) { obj = "换好了" });
                 Assert.Equal("xmeng", (string)Next(ClientType.Voice, "Property_Vsi")["CurrentSpeaker"]["id"]);
                 Assert.Equal("xmeng", NativeWrapper.ReadProfile("tts", "currentid", 128));
-                Assert.True(SpinWait.SpinUntil(() => Logged("Speaker=xmeng text=换好了"), 3000));
+                Assert.True(SpinWait.SpinUntil(() => ServiceLog.Since(0).Contains("Speaker=xmeng text=换好了"), 3000));
 
                 SendProperty("Property_Set", "Property_Speaker", new SettingOptionItem(null, "nobody", null));
                 None(ClientType.Voice, "Property_Vsi");

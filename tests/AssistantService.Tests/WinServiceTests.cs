@@ -14,31 +14,6 @@ using Xunit;
 
 namespace Evritra.Voice.Tests
 {
-    /// <summary>
-    /// What the service writes to its log from a mark on; the refusals are seen there.
-    /// </summary>
-    internal static class ServiceLog
-    {
-        public static long Mark()
-        {
-            return new FileInfo(Logger.Instance.LogFile).Length;
-        }
-
-        public static bool WaitFor(long mark, string text, int timeoutMs = 3000)
-        {
-            return SpinWait.SpinUntil(() => Since(mark).Contains(text), timeoutMs);
-        }
-
-        public static string Since(long mark)
-        {
-            using (var stream = new FileStream(Logger.Instance.LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            {
-                stream.Seek(mark, SeekOrigin.Begin);
-                return new StreamReader(stream).ReadToEnd();
-            }
-        }
-    }
-
     public class WinServiceStartStopTests
     {
         private const string RunKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
