@@ -101,6 +101,9 @@ namespace Evritra.Voice.AssistantService
 
             HotKeyManagerNative.Instance.Initial();
 
+            _woVChipState = WovChipState.checking;
+            _wovListenTask = Task.Run(() => ListenWoVChip(level));
+
             ServerMessageController ms = ServerMessageController.Instance;
             ms.MessageEvent += OnClientMessage;
             ms.MessageEventV2 += OnClientMessageV2;
@@ -125,6 +128,9 @@ namespace Evritra.Voice.AssistantService
             ms.NotifyEvent -= OnClientNotify;
 
             HotKeyManagerNative.Instance.UnInitial();
+            DeviceControlWrapper.CancelRead();
+            _wovListenTask?.Wait();
+            DeviceControlWrapper.Uninitial();
             ClearupPreviousAddin();
             NativeWrapper.ReleaseLifeCycleEvent();
 
@@ -362,6 +368,22 @@ namespace Evritra.Voice.AssistantService
             }
 
             Logger.Instance.Info(ClassName, nameof(HandleUpgradeService), "End");
+        }
+
+        /// <summary>
+        /// Checks the wake-on-voice chip and, while it is available, wakes the presenter on each
+        /// wake event; the read that CancelRead releases ends the loop.
+        /// </summary>
+        private void ListenWoVChip(LogLevel level)
+        {
+            DeviceControlWrapper.Initial(NativeWrapper.DataFolder, (int)level);
+            _woVChipState = DeviceControlWrapper.IsDeviceAvailable() ? WovChipState.available : WovChipState.unavailable;
+            Logger.Instance.Info(ClassName, nameof(ListenWoVChip), "WoV chip state is {0}", _woVChipState);
+            while (_woVChipState == WovChipState.available && DeviceControlWrapper.ReadWoVData() > 0)
+            {
+                LaunchAndWakeup();
+            }
+            Logger.Instance.Info(ClassName, nameof(ListenWoVChip), "End.");
         }
 
         public bool LaunchAndWakeup()

@@ -52,6 +52,44 @@ namespace Evritra.Voice.Tests
             }
             Directory.Delete(addin, true);
         }
+
+        [Fact]
+        public void WakeOnVoiceChipWakesThePresenterUntilStop()
+        {
+            string fifo = Path.Combine(TestEnvironment.DataFolder, "wov.fifo");
+            string presenter = Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "GlobalPresenter.exe");
+            string args = Path.Combine(TestEnvironment.DataFolder, "presenter-args");
+            File.WriteAllText(presenter, "#!/bin/sh\necho \"$@\" > " + args + "\n");
+            Process.Start("chmod", "+x " + presenter).WaitForExit();
+            Environment.SetEnvironmentVariable("DEVICECONTROL_FIFO", fifo);
+            long mark = ServiceLog.Mark();
+            WinServiceController.Instance.Initial(null, TestEnvironment.DataFolder);
+            try
+            {
+                Assert.True(ServiceLog.WaitFor(mark, "WoV chip state is available"));
+                using (var assistant = TestClient.Connect(ClientType.Assistant))
+                {
+                    Assert.True((bool)TestClient.Message(assistant.WaitFor("AIChipDeviceControl"))["Content"]["Content"]);
+                }
+                using (var wake = new StreamWriter(new FileStream(fifo, FileMode.Open, FileAccess.Write)))
+                {
+                    wake.Write("1\n");
+                    wake.Flush();
+                    Assert.True(SpinWait.SpinUntil(() => File.Exists(args) && File.ReadAllText(args).Trim() == "lva:aichip", 5000));
+                    File.Delete(presenter);
+                    wake.Write("1\n");
+                }
+                Assert.True(ServiceLog.WaitFor(mark, "LaunchAppInUser result is: False"));
+            }
+            finally
+            {
+                File.Delete(presenter);
+                Environment.SetEnvironmentVariable("DEVICECONTROL_FIFO", null);
+                mark = ServiceLog.Mark();
+                WinServiceController.Instance.Uninitial();
+            }
+            Assert.Contains("ListenWoVChip End.", ServiceLog.Since(mark));
+        }
     }
 
     [Collection("Service")]
@@ -151,25 +189,6 @@ namespace Evritra.Voice.Tests
             {
                 Directory.Delete(Path.Combine(AddinConfigUtil.AddinsFolder, "Exiting"), true);
             }
-        }
-
-        [Fact]
-        public void LaunchAndWakeupStartsThePresenter()
-        {
-            string presenter = Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "GlobalPresenter.exe");
-            string args = Path.Combine(TestEnvironment.DataFolder, "presenter-args");
-            File.WriteAllText(presenter, "#!/bin/sh\necho \"$@\" > " + args + "\n");
-            Process.Start("chmod", "+x " + presenter).WaitForExit();
-            try
-            {
-                Assert.True(WinServiceController.Instance.LaunchAndWakeup());
-                Assert.True(SpinWait.SpinUntil(() => File.Exists(args) && File.ReadAllText(args).Trim() == "lva:aichip", 5000));
-            }
-            finally
-            {
-                File.Delete(presenter);
-            }
-            Assert.False(WinServiceController.Instance.LaunchAndWakeup());
         }
 
         [Fact]
