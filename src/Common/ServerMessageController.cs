@@ -31,6 +31,11 @@ namespace Evritra.Voice.Message
         /// </summary>
         public const int ReplyTimeout = 3000;
 
+        /// <summary>
+        /// How long messages are held for a client whose program was started; then they are dropped.
+        /// </summary>
+        public const int HoldTimeout = 10000;
+
         public event Action<ClientType, string, ushort> MessageEvent;
         public event Action<ClientType, ClientMessage, ushort> MessageEventV2;
         public event Action<MessageNotify, ClientType, object, int> NotifyEvent;
@@ -51,7 +56,7 @@ namespace Evritra.Voice.Message
 
         private readonly object _lock = new object();
         private readonly List<Client> _clients = new List<Client>();
-        private readonly Dictionary<ClientType, List<HeldMessage>> _heldMessages = new Dictionary<ClientType, List<HeldMessage>>();
+        private readonly Dictionary<ClientType, Tuple<List<HeldMessage>, Timer>> _heldMessages = new Dictionary<ClientType, Tuple<List<HeldMessage>, Timer>>();
         private readonly Dictionary<ushort, Tuple<MessageCallback, Timer>> _pendingReplies = new Dictionary<ushort, Tuple<MessageCallback, Timer>>();
         private TcpListener _listener;
         private ushort _serialnum;
@@ -118,6 +123,10 @@ namespace Evritra.Voice.Message
                 _listener = null;
                 clients = _clients.ToList();
                 _clients.Clear();
+                foreach (var held in _heldMessages.Values)
+                {
+                    held.Item2.Dispose();
+                }
                 _heldMessages.Clear();
                 foreach (var pending in _pendingReplies.Values)
                 {
@@ -135,43 +144,40 @@ namespace Evritra.Voice.Message
         /// <summary>
         /// Sends to every connected client of the type. When none is connected: with isNeedLaunch
         /// the client program named in the profile ([clients] &lt;type&gt;=&lt;path&gt;) is started with
-        /// parameter as its arguments and the message is held until the client connects; without
-        /// it nothing is sent and false is returned. With verify, true means the message reached
-        /// a connected client. The callback gets the client's reply, or REASON_TIMEOUT.
+        /// parameter as its arguments and the message is held until the client connects, at most
+        /// HoldTimeout; with no program started, or without isNeedLaunch, the message is dropped
+        /// and false is returned. With verify, true means the message reached a connected client.
+        /// The callback gets the client's reply, or REASON_TIMEOUT, also for a dropped message.
         /// </summary>
         public bool SendMessage(string message, ClientType type, MessageCallback callback = null, bool isNeedLaunch = true, string parameter = null, bool verify = false)
         {
             List<Client> targets;
             ushort serialnum;
-            bool launch = false;
             lock (_lock)
             {
                 serialnum = NextSerialnum();
                 targets = _clients.Where(c => c.Type == type).ToList();
                 if (targets.Count == 0)
                 {
-                    if (!isNeedLaunch || _listener == null)
+                    Tuple<List<HeldMessage>, Timer> held = null;
+                    if (isNeedLaunch && _listener != null && !_heldMessages.TryGetValue(type, out held) && LaunchClient(type, parameter))
                     {
-                        Logger.Instance.Info(ClassName, "SendMessage", "{0} is not connected, message dropped", type);
-                        return false;
-                    }
-                    if (!_heldMessages.TryGetValue(type, out var held))
-                    {
-                        held = new List<HeldMessage>();
+                        held = Tuple.Create(new List<HeldMessage>(), new Timer(_ => DropHeldMessages(type), null, HoldTimeout, Timeout.Infinite));
                         _heldMessages[type] = held;
                     }
-                    launch = held.Count == 0;
-                    held.Add(new HeldMessage { Serialnum = serialnum, Message = message, Callback = callback });
+                    if (held == null)
+                    {
+                        Logger.Instance.Info(ClassName, "SendMessage", "{0} is not connected, message {1} dropped", type, serialnum);
+                        if (callback != null)
+                        {
+                            WaitForReply(serialnum, callback);
+                        }
+                        return false;
+                    }
+                    held.Item1.Add(new HeldMessage { Serialnum = serialnum, Message = message, Callback = callback });
+                    Logger.Instance.Info(ClassName, "SendMessage", "{0} is not connected, message {1} held", type, serialnum);
+                    return !verify;
                 }
-            }
-            if (targets.Count == 0)
-            {
-                Logger.Instance.Info(ClassName, "SendMessage", "{0} is not connected, message {1} held", type, serialnum);
-                if (launch)
-                {
-                    LaunchClient(type, parameter);
-                }
-                return !verify;
             }
             if (callback != null)
             {
@@ -239,15 +245,37 @@ namespace Evritra.Voice.Message
             return _serialnum;
         }
 
-        private void LaunchClient(ClientType type, string parameter)
+        private bool LaunchClient(ClientType type, string parameter)
         {
             string program = NativeWrapper.ReadProfile("clients", type.ToString(), 260);
             if (string.IsNullOrEmpty(program))
             {
                 Logger.Instance.Warn(ClassName, "LaunchClient", "No program configured for {0}", type);
-                return;
+                return false;
             }
-            NativeWrapper.LaunchAppInUser(program, parameter, false);
+            return NativeWrapper.LaunchAppInUser(program, parameter, false);
+        }
+
+        /// <summary>
+        /// Drops what is held for a client that did not connect in time; callbacks get
+        /// REASON_TIMEOUT after the reply time-out, as for an unanswered message.
+        /// </summary>
+        private void DropHeldMessages(ClientType type)
+        {
+            lock (_lock)
+            {
+                if (!_heldMessages.TryGetValue(type, out var held))
+                {
+                    return;
+                }
+                _heldMessages.Remove(type);
+                held.Item2.Dispose();
+                Logger.Instance.Info(ClassName, "DropHeldMessages", "{0} did not connect, {1} messages dropped", type, held.Item1.Count);
+                foreach (var message in held.Item1.Where(m => m.Callback != null))
+                {
+                    WaitForReply(message.Serialnum, message.Callback);
+                }
+            }
         }
 
         private void WaitForReply(ushort serialnum, MessageCallback callback)
@@ -337,7 +365,7 @@ namespace Evritra.Voice.Message
                     return;
                 }
                 client = new Client { Type = type, Tcp = tcp, Writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" } };
-                List<HeldMessage> held;
+                Tuple<List<HeldMessage>, Timer> held;
                 lock (_lock)
                 {
                     if (_listener == null)
@@ -348,9 +376,10 @@ namespace Evritra.Voice.Message
                     _clients.Add(client);
                     _heldMessages.TryGetValue(type, out held);
                     _heldMessages.Remove(type);
+                    held?.Item2.Dispose();
                 }
                 Logger.Instance.Info(ClassName, "ServeClient", "{0} connected", type);
-                foreach (var message in held ?? new List<HeldMessage>())
+                foreach (var message in held?.Item1 ?? new List<HeldMessage>())
                 {
                     if (message.Callback != null)
                     {

@@ -10,9 +10,7 @@ namespace System.Speech.Synthesis
 {
     public enum SynthesizerState
     {
-        Ready = 0,
-        Speaking,
-        Paused
+        Ready = 0
     }
 
     public class VoiceInfo
@@ -43,7 +41,7 @@ namespace System.Speech.Synthesis
 
         public int Rate { get; set; }
 
-        public SynthesizerState State { get; private set; } = SynthesizerState.Ready;
+        public SynthesizerState State { get; } = SynthesizerState.Ready;
 
         public ReadOnlyCollection<InstalledVoice> GetInstalledVoices()
         {
@@ -68,7 +66,6 @@ namespace System.Speech.Synthesis
 
         public void SpeakAsyncCancelAll()
         {
-            State = SynthesizerState.Ready;
         }
     }
 }

@@ -25,7 +25,7 @@ typedef void (*TTSCallback)(int evt, const char *text);
 enum { VSI_CONNECTED = 1, VSI_AUTHORIZED = 3, RECOGNIZE_START = 21, RECOGNIZE_STOP = 24,
        SPEECH_START = 31, SPEECH_FINAL = 32, SPEECH_CANCEL = 33, SPEECH_ERROR = 34,
        TRANSCRIBE_START = 41, TRANSCRIBE_STOP = 43, TRANSCRIBE_TEXT = 46 };
-enum { ERR_SUCCESS = 0, ERR_NOT_INITIAL = 1, ERR_CUI_DISCONNECT = 3, ERR_INVAILD_PARAMETER = 7 };
+enum { ERR_SUCCESS = 0, ERR_NOT_INITIAL = 1, ERR_INVAILD_PARAMETER = 7 };
 
 static const struct { const char *name; int code; } events[] = {
     {"vsi_connected", 1}, {"vsi_disconnect", 2}, {"vsi_authorized", 3}, {"vsi_authorize_failed", 4},
@@ -98,10 +98,9 @@ static void jstr(FILE *f, const char *s)   /* writes s as a quoted JSON string *
 static pthread_mutex_t mu = PTHREAD_MUTEX_INITIALIZER;
 static RecognizeCallback g_cb;
 static TTSCallback g_scb, g_tcb;          /* session speech callback, callback of speech in progress */
-static int g_init, g_conn, g_listening, g_trans, g_transParam, g_speaking, g_status, g_enable, g_tts;
-static unsigned g_sess, g_gen, g_modules, g_dlg, g_anon;
-static char *g_app, *g_region, *g_lang, *g_serv, *g_user, *g_token, *g_device, *g_appid;
-static char *g_ttext, *g_context, *g_country, *g_province, *g_city, *g_speaker;
+static int g_init, g_conn, g_listening, g_trans, g_transParam, g_speaking;
+static unsigned g_sess, g_gen, g_dlg, g_anon;
+static char *g_user, *g_token, *g_ttext;
 
 static void setstr(char **d, const char *s) { free(*d); *d = s ? strdup(s) : NULL; }
 static void setstr16(char **d, const char16_t *s) { free(*d); *d = u16to8(s); }
@@ -279,10 +278,8 @@ int InitRecognition(RecognizeCallback cb, const char *appName, unsigned modules,
 {
     start_threads();
     pthread_mutex_lock(&mu);
-    g_cb = cb; g_modules = modules; g_enable = enable;
-    setstr(&g_app, appName); setstr(&g_region, epRegion); setstr(&g_lang, language);
-    setstr(&g_serv, servType); setstr(&g_user, user); setstr(&g_token, token);
-    setstr(&g_device, device); setstr(&g_appid, appId);
+    (void)appName; (void)enable; (void)device; (void)appId;
+    g_cb = cb; setstr(&g_user, user); setstr(&g_token, token);
     g_init = g_conn = 1; g_sess++;
     char *buf; size_t len; FILE *f = open_memstream(&buf, &len);
     fprintf(f, "{\"modules\":%u,\"region\":", modules); jstr(f, epRegion);
@@ -305,21 +302,21 @@ void UnintRecognition(void)
 
 int SwitchRegion(unsigned modules, const char *epRegion, const char *language, const char *servType)
 {
+    (void)modules; (void)epRegion; (void)language; (void)servType;
     pthread_mutex_lock(&mu);
-    g_modules = modules;
-    setstr(&g_region, epRegion); setstr(&g_lang, language); setstr(&g_serv, servType);
     int r = g_init;
     pthread_mutex_unlock(&mu);
     return r;
 }
 
 void SetVoiceStatus(int status, unsigned nParam, const char16_t *sParam)
-{ (void)nParam; (void)sParam; pthread_mutex_lock(&mu); g_status = status; pthread_mutex_unlock(&mu); }
+{ (void)status; (void)nParam; (void)sParam; }
 
 void UpdateVSIAccount(const char16_t *user, const char16_t *ticket, const char16_t *deviceId, const char16_t *appId)
 {
     pthread_mutex_lock(&mu);
-    setstr16(&g_user, user); setstr16(&g_token, ticket); setstr16(&g_device, deviceId); setstr16(&g_appid, appId);
+    (void)deviceId; (void)appId;
+    setstr16(&g_user, user); setstr16(&g_token, ticket);
     if (g_init) post_auth();
     pthread_mutex_unlock(&mu);
 }
@@ -327,7 +324,7 @@ void UpdateVSIAccount(const char16_t *user, const char16_t *ticket, const char16
 int IsVSIAvailable(int tryConnect)
 { (void)tryConnect; pthread_mutex_lock(&mu); int r = g_conn; pthread_mutex_unlock(&mu); return r; }
 
-int EnableVSITTS(int enable) { pthread_mutex_lock(&mu); g_tts = enable; pthread_mutex_unlock(&mu); return 1; }
+int EnableVSITTS(int enable) { (void)enable; return 1; }
 
 int RecognizeStart(int activationType, unsigned short speechExpire, unsigned short silenceExpire)
 {
@@ -439,12 +436,7 @@ int SpeechStop(void) { pthread_mutex_lock(&mu); cancel_speech(); pthread_mutex_u
 int SetSpeechCallback(TTSCallback cb) { pthread_mutex_lock(&mu); g_scb = cb; pthread_mutex_unlock(&mu); return 1; }
 
 int SetVSILocation(const char16_t *country, const char16_t *province, const char16_t *city)
-{
-    pthread_mutex_lock(&mu);
-    setstr16(&g_country, country); setstr16(&g_province, province); setstr16(&g_city, city);
-    pthread_mutex_unlock(&mu);
-    return 1;
-}
+{ (void)country; (void)province; (void)city; return 1; }
 
 static const char *const speakers[] = { "xjingf", "xfeng", "xmeng" };
 
@@ -453,10 +445,7 @@ int SetTtsSpeaker(const char16_t *id)
     char *s = u16to8(id);
     int r = 0;
     for (size_t i = 0; s && i < sizeof speakers / sizeof *speakers; i++)
-        if (!strcasecmp(s, speakers[i])) {
-            pthread_mutex_lock(&mu); setstr(&g_speaker, speakers[i]); pthread_mutex_unlock(&mu);
-            r = 1;
-        }
+        if (!strcasecmp(s, speakers[i])) r = 1;
     free(s);
     return r;
 }
@@ -501,8 +490,8 @@ const char *GetPaymentAddress(void) { return NULL; }
 
 int SetContext(const char *content)
 {
+    (void)content;
     pthread_mutex_lock(&mu);
-    setstr(&g_context, content);
     int r = g_init;
     pthread_mutex_unlock(&mu);
     return r;

@@ -57,20 +57,33 @@ namespace Evritra.Voice.Tests
         }
 
         [Fact]
-        public void AbsentClientGetsHeldMessageOnlyWhenLaunchIsAsked()
+        public void AbsentClientGetsHeldMessageOnlyWhileItsProgramStarts()
         {
             string launched = Path.Combine(TestEnvironment.DataFolder, "subtitle-launched");
             NativeWrapper.WriteProfile("clients", "Subtitle", "/bin/touch");
+            NativeWrapper.WriteProfile("clients", "Voice", "/bin/true");
+            var expired = new ManualResetEventSlim();
+            var unlaunched = new ManualResetEventSlim();
+            Assert.False(ServerMessageController.Instance.SendMessage("expired", ClientType.Voice, (r, m) => { if (r == MsgFinishReason.REASON_TIMEOUT) expired.Set(); }, verify: true));
 
             Assert.False(ServerMessageController.Instance.SendMessage("dropped", ClientType.Subtitle, isNeedLaunch: false));
             Assert.False(ServerMessageController.Instance.SendIntensityMessage("level", ClientType.Subtitle));
             Assert.False(ServerMessageController.Instance.SendMessage("held", ClientType.Subtitle, parameter: launched, verify: true));
             Assert.True(SpinWait.SpinUntil(() => File.Exists(launched), 5000));
+            Assert.False(ServerMessageController.Instance.SendMessage("unlaunched", ClientType.PA, (r, m) => { if (r == MsgFinishReason.REASON_TIMEOUT) unlaunched.Set(); }));
+            Assert.True(unlaunched.Wait(ServerMessageController.ReplyTimeout + 2000));
 
             using (var subtitle = TestClient.Connect(ClientType.Subtitle))
+            using (var pa = TestClient.Connect(ClientType.PA))
             {
                 Assert.NotNull(subtitle.WaitFor("held"));
                 Assert.Null(subtitle.WaitFor("dropped", 300));
+                Assert.Null(pa.WaitFor("unlaunched", 300));
+            }
+            Assert.True(expired.Wait(ServerMessageController.HoldTimeout + ServerMessageController.ReplyTimeout + 2000));
+            using (var voice = TestClient.Connect(ClientType.Voice))
+            {
+                Assert.Null(voice.WaitFor("expired", 300));
             }
         }
 
