@@ -155,8 +155,12 @@ namespace Evritra.Voice.AssistantService
                 WqlEventQuery query = new WqlEventQuery(scrpit);
                 ManagementScope scope = new ManagementScope(@"root\WMI");
 
-                // Replaces any earlier watcher without stopping it, so calling Initial twice
-                // without UnInitial leaves the old one running.
+                // An earlier watcher, left by a repeated Initial, is detached and stopped first.
+                if (_watcher != null)
+                {
+                    _watcher.EventArrived -= new EventArrivedEventHandler(this.OnEventArrived);
+                    _watcher.Stop();
+                }
                 _watcher = new ManagementEventWatcher(scope, query);
                 // Removing first keeps the handler from being attached twice.
                 _watcher.EventArrived -= new EventArrivedEventHandler(this.OnEventArrived);

@@ -80,8 +80,8 @@ namespace Evritra.Voice.AssistantService
                 else
                 {
                     // 解析到顶层action的为音乐播放切歌类
-                    // 解析到content里面的action的是module控制类
-                    string actionResult = contentObject["action"]?.ToString() ?? contentObject["content"]?["action"]?.ToString();
+                    // 解析到content里面的action的是module控制类，两者都有时以content里面的为准
+                    string actionResult = (contentObject["content"] as JObject)?["action"]?.ToString() ?? contentObject["action"]?.ToString();
 
                     if (string.IsNullOrEmpty(actionResult))
                     {

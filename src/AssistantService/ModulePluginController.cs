@@ -73,15 +73,16 @@ namespace Evritra.Voice.AssistantService
                 }
             }
             Logger.Instance.Info(ClassName, "Init", "End, ret={0}", result);
-            // Set after a repeat call too, so calling Init twice reports false on the second call
-            // but also clears _isInited, letting a third call load again.
-            _isInited = result;
+            // A repeat call reports false but keeps _isInited, so no later call loads the plugin
+            // again while the first one is in place.
+            _isInited = _isInited || result;
             return result;
         }
 
         /// <summary>
         /// Detaches handlers before the plugin's own UnInit so no event reaches the controller
-        /// during teardown; _plugin and _isInited are left as they are.
+        /// during teardown; _plugin is left as it is and _isInited is cleared, so a later Init
+        /// loads the plugin again.
         /// </summary>
         public void UnInit()
         {
@@ -91,6 +92,7 @@ namespace Evritra.Voice.AssistantService
                 _plugin.ActiveServiceEvent -= OnActiveServiceEvent;
                 _plugin.PluginMessageEvent -= OnPluginMessageEvent;
                 _plugin.UnInit();
+                _isInited = false;
             }
             Logger.Instance.Info(ClassName, "UnInit", "End");
         }

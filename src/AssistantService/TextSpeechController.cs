@@ -110,7 +110,7 @@ namespace Evritra.Voice.AssistantService
                 // returns true with no speaker selected.
                 foreach (SettingOptionItem item in _speakers)
                 {
-                    if (item.id.Equals(default_speaker, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(item.id, default_speaker, StringComparison.OrdinalIgnoreCase))
                     {
                         _selectEngine = SpeechEngine.VSI;
                         VSIEngineController.EnableVSITTS(true);
@@ -342,10 +342,9 @@ namespace Evritra.Voice.AssistantService
 
                 foreach (SettingOptionItem item in _speakers)
                 {
-                    // A null id returns false straight away, which also skips the reset at the end
-                    // of the method and leaves _isSetting true, so Speech keeps rejecting
-                    // requests.
-                    if (item.id == null) return false;
+                    // A null id ends the search; the reset below still runs and false is
+                    // returned.
+                    if (item.id == null) break;
                     if (item.id.Equals(speaker, StringComparison.OrdinalIgnoreCase))
                     {
                         Logger.Instance.Info("TextSpeechController", "SetSpeaker", "id " + item.id);

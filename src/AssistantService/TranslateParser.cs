@@ -117,10 +117,9 @@ namespace Evritra.Voice.AssistantService
 
                 if (o["cur_time"] != null)
                 {
-                    // Treated as milliseconds since 1970 and added to that date shifted to local
-                    // time. For example, 1000 gives one second past the local equivalent of
-                    // 1970-01-01 00:00.
-                    item.CurrentTime = new DateTime(1970, 1, 1).ToLocalTime().AddMilliseconds(double.Parse(o["cur_time"].ToString()));
+                    // Treated as milliseconds since 1970-01-01 00:00 UTC; that moment is then shown
+                    // in local time, with the offset in force at that moment.
+                    item.CurrentTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(double.Parse(o["cur_time"].ToString())).ToLocalTime();
                 }
 
                 return item;

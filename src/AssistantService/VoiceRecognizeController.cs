@@ -256,6 +256,7 @@ namespace Evritra.Voice.AssistantService
                     {
                         errorCode = TranscribeErrorCode.ErrorCode_TranslationFailed;
                         Logger.Instance.Info(ClassName, "TranscribeText request failed");
+                        transcribeTextHandle.translationTextDoneEvent.Dispose();
                         return;
                     }
 
@@ -271,10 +272,9 @@ namespace Evritra.Voice.AssistantService
                     }
                     else
                     {
-                        // The dictionary is read here outside _transcribeTextHandleMapLock; the
-                        // entry is still present because only this method removes it, after this
-                        // read.
-                        dstText = _transcribeTextHandleMap[dialogID.ToString()].targetText;
+                        // The text is read from this request's own handle, which the result
+                        // handler filled before it signalled, so the map is not read unlocked.
+                        dstText = transcribeTextHandle.targetText;
                         if (string.IsNullOrEmpty(dstText))
                         {
                             errorCode = TranscribeErrorCode.ErrorCode_TranslationFailed;
@@ -289,6 +289,8 @@ namespace Evritra.Voice.AssistantService
                         // catch block skips this removal and the entry stays in the map.
                         _transcribeTextHandleMap.Remove(dialogID.ToString());
                     }
+                    // Once removed, no result can signal the handle any more.
+                    transcribeTextHandle.translationTextDoneEvent.Dispose();
 
                 }
                 catch (Exception e)

@@ -348,19 +348,26 @@ namespace Evritra.Voice.AssistantService
                     Logger.Instance.Info(ClassName, nameof(HandleUpgradeService), "Unable to get service data, return.");
                     return;
                 }
-                if (!CertificateValidator.Instance.CertificateValidate(serviceData.FilePath))
+                // Held open without write or delete sharing from the signature check until the
+                // process has started, so the checked file cannot be swapped in between.
+                using (FileStream checkedFile = File.Open(serviceData.FilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
-                    Logger.Instance.Info(ClassName, nameof(HandleUpgradeService), "Signature verification failed, filePath=" + serviceData.FilePath);
-                    return;
-                }
+                    if (!CertificateValidator.Instance.CertificateValidate(serviceData.FilePath))
+                    {
+                        Logger.Instance.Info(ClassName, nameof(HandleUpgradeService), "Signature verification failed, filePath=" + serviceData.FilePath);
+                        return;
+                    }
 
-                Process process = new Process();
-                ProcessStartInfo startInfo = new ProcessStartInfo();
-                startInfo.FileName = serviceData.FilePath;
-                startInfo.Arguments = serviceData.Parameter;
-                process.StartInfo = startInfo;
-                process.EnableRaisingEvents = true;
-                process.Start();
+                    using (Process process = new Process())
+                    {
+                        ProcessStartInfo startInfo = new ProcessStartInfo();
+                        startInfo.FileName = serviceData.FilePath;
+                        startInfo.Arguments = serviceData.Parameter;
+                        process.StartInfo = startInfo;
+                        process.EnableRaisingEvents = true;
+                        process.Start();
+                    }
+                }
             }
             catch (Exception e)
             {
@@ -712,7 +719,17 @@ namespace Evritra.Voice.AssistantService
                 Logger.Instance.Info(ClassName, nameof(IsRunning), "Failed, processName is null.");
                 return false;
             }
-            var process = Process.GetProcessesByName(processName)?.FirstOrDefault(p => p.MainModule.FileName == appExe);
+            var process = Process.GetProcessesByName(processName)?.FirstOrDefault(p =>
+            {
+                try
+                {
+                    return string.Equals(p.MainModule.FileName, appExe, StringComparison.OrdinalIgnoreCase);
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+            });
             return process != null;
         }
 
@@ -729,7 +746,7 @@ namespace Evritra.Voice.AssistantService
                         var versionFolders = Directory.GetDirectories(subFolder);
                         foreach (var verFolder in versionFolders)
                         {
-                            if (!verFolder.EndsWith(mf.Version))
+                            if (!string.Equals(Path.GetFileName(verFolder), mf.Version, StringComparison.OrdinalIgnoreCase))
                             {
                                 Logger.Instance.Info(ClassName, nameof(ClearupPreviousAddin), "Try remove previous addin: " + verFolder);
                                 DirectoryUtil.TryDeleteDirectory(verFolder);

@@ -219,14 +219,12 @@ namespace Evritra.Voice.VoiceEngine
 
                 if (transText["cur_time"] != null)
                 {
-                    // Treats cur_time as milliseconds since 1970-01-01 and converts that moment to
-                    // local time before adding. The base has an unspecified kind, so ToLocalTime
-                    // treats it as local and leaves it as is; for example 1000 gives one second
-                    // past 1970-01-01 00:00.
-                    DateTime refTime = new DateTime(1970, 1, 1);
-                    refTime = refTime.ToLocalTime();
-                    translationItem.CurrentTime = refTime.AddMilliseconds(
+                    // Treats cur_time as milliseconds since 1970-01-01 00:00 UTC and converts
+                    // that moment to local time, with the offset in force at that moment.
+                    DateTime refTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                    refTime = refTime.AddMilliseconds(
                         double.Parse(transText["cur_time"].ToString()));
+                    translationItem.CurrentTime = refTime.ToLocalTime();
                 }
 
                 Logger.Instance.Info("TranslateParser", "ParseResult", "TranslateData end");

@@ -107,6 +107,8 @@ namespace Evritra.Voice.VoiceEngine
             if (_isInited)
             {
                 NetworkChange.NetworkAvailabilityChanged -= OnNetworkAvailabilityChanged;
+                // Handle 0 tells the auth loop to quit before the engine goes away.
+                _authEventHandles[0].Set();
                 CuiEngineWrapper.Uninitial();
                 _isInited = false;
             }
@@ -246,6 +248,7 @@ namespace Evritra.Voice.VoiceEngine
                     {
                         errorCode = TranscribeErrorCode.ErrorCode_TranslationFailed;
                         Logger.Instance.Info("VoiceRecognizeController", "TranscribeText request failed");
+                        handle.translationTextDoneEvent.Dispose();
                         return;
                     }
 
@@ -253,7 +256,7 @@ namespace Evritra.Voice.VoiceEngine
                     // An empty result counts as a translation failure.
                     if (handle.translationTextDoneEvent.WaitOne(10000))
                     {
-                        dstText = _transcribeTextHandleMap[dialogID.ToString()].targetText;
+                        dstText = handle.targetText;
                         if (string.IsNullOrEmpty(dstText))
                         {
                             errorCode = TranscribeErrorCode.ErrorCode_TranslationFailed;
@@ -271,6 +274,7 @@ namespace Evritra.Voice.VoiceEngine
                     {
                         _transcribeTextHandleMap.Remove(dialogID.ToString());
                     }
+                    handle.translationTextDoneEvent.Dispose();
 
                 }
                 catch (Exception e)
@@ -406,6 +410,8 @@ namespace Evritra.Voice.VoiceEngine
                 // through handle 1.
                 if (_authTask == null)
                 {
+                    // A quit signal left by a stop with no loop running must not end the new one.
+                    _authEventHandles[0].Reset();
                     _authTask = Task.Run(async () =>
                     {
                         try

@@ -164,6 +164,11 @@ namespace Evritra.Voice.Tests
                 AssertTaskEnded();
                 Assert.Equal(new[] { StringResources.LVA_SERVICE_VSIDISCONNECT_ERROR }, Spoken());
                 Assert.Null(_caption.WaitFor("mediacard", 100));
+
+                // A service that no module owns is not failed for the media card's reason.
+                Recognise("{'service':'Music'}");
+                AssertFinal("process_none");
+                AssertTaskEnded();
             }
             finally
             {
@@ -348,7 +353,8 @@ namespace Evritra.Voice.Tests
         public void LocalCommandReachesTheAssistant()
         {
             Raise(RecognizeEventType.template_result, "{'action':'auxControl_command','target':'','content':{'action':'单曲循环'},'module':'common'}");
-            var message = Next(_assistant, "auxControl_command");
+            var message = Next(_assistant, "单曲循环");
+            Assert.Equal(new JObject { { "action", "单曲循环" } }, message["content"]);
             Assert.Equal("common", message["command"].ToString());
             Assert.False((bool)message["isvoicequery"]);
             Assert.True((bool)message["iscard"]);

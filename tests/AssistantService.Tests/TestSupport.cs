@@ -30,6 +30,9 @@ namespace Evritra.Voice.Tests
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(DataFolder, "registry"));
             Environment.SetEnvironmentVariable("HOME", DataFolder);
             Environment.SetEnvironmentVariable("NATIVEHELPER_FIFO", HotKeyFifo);
+            // A zone with daylight-saving time, so times that cross it are seen.
+            Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+            TimeZoneInfo.ClearCachedData();
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             Port = ((IPEndPoint)probe.LocalEndpoint).Port;

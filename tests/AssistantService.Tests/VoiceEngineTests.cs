@@ -20,7 +20,7 @@ namespace Evritra.Voice.Tests
     [Collection("Service")]
     public class VoiceEngineTests
     {
-        private const string Data = "{\"source\":{\"language\":\"zh-CN\",\"text\":\"你好\"},\"target\":{\"language\":\"en-US\",\"text\":\"hello\"},\"sentenceId\":\"s1\",\"finished\":\"true\"}";
+        private const string Data = "{\"source\":{\"language\":\"zh-CN\",\"text\":\"你好\"},\"target\":{\"language\":\"en-US\",\"text\":\"hello\"},\"sentenceId\":\"s1\",\"finished\":\"true\",\"cur_time\":1783000000000}";
         private readonly ServiceFixture _service;
         private readonly VoiceRecognizeController _engine = VoiceRecognizeController.Instance;
 
@@ -230,7 +230,7 @@ namespace Evritra.Voice.Tests
             Assert.False((bool)Next(ClientType.Voice, "Property_Basic")["AutoStart"]);
             Assert.False(VoicePropertyManager.Instance.IsAssistantAutoStart());
 
-            // Nothing left to delete: the deletion fails, the property is updated all the same.
+            // Nothing left to delete: the property is updated all the same.
             SendProperty("Property_Set", "property_AutoStart", false);
             Assert.False((bool)Next(ClientType.Voice, "Property_Basic")["AutoStart"]);
         }
@@ -260,6 +260,8 @@ namespace Evritra.Voice.Tests
                 Assert.Equal(2, (int)data["Status"]);
                 Assert.Equal("hello", (string)data["Data"]["TargetText"]);
                 Assert.True((bool)data["Data"]["IsEnd"]);
+                // A summer moment, shown with the daylight-saving offset of the test time zone.
+                Assert.Equal(new DateTime(2026, 7, 2, 13, 46, 40, DateTimeKind.Utc), ((DateTime)data["Data"]["CurrentTime"]).ToUniversalTime());
             }
             finally
             {

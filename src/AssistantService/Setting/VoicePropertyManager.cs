@@ -487,9 +487,9 @@ namespace Evritra.Voice.AssistantService.Setting
                                     else
                                     {
                                         RegistryKey myKey2 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(registryLocation, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
-                                        // DeleteValue with no second argument throws if the value
-                                        // is absent, and the catch below logs that.
-                                        myKey2?.DeleteValue("LVAD");
+                                        // An absent value is left as it is, so the key is always
+                                        // closed.
+                                        myKey2?.DeleteValue("LVAD", false);
                                         if (myKey2 != null)
                                         {
                                             myKey2.Close();
@@ -502,11 +502,11 @@ namespace Evritra.Voice.AssistantService.Setting
                                 }
                                 finally
                                 {
-                                    // Runs in finally, so the client is told the requested state
-                                    // even when the registry write failed.
+                                    // Runs in finally, so the client is told the state the
+                                    // registry holds, also when the write failed.
                                     lock (_basicProperty)
                                     {
-                                        _basicProperty.AutoStart = status;
+                                        _basicProperty.AutoStart = IsAssistantAutoStart();
                                         SendBasicPropertyData();
                                     }
                                 }

@@ -67,19 +67,17 @@ namespace Evritra.Voice.AssistantService.Module.MediaCard
         /// <returns>true-处理成功，false-处理失败</returns>
         public override ProcessResult ProcessSemantic(ServiceType type, string semantic, string text, object data)
         {
-            /// 判断模块是否可用
-            if (!VoiceServiceController.Instance.CheckModuleAvailable(ServiceType.MEDIACARD, out string sText))
-            {
-                // Unlike the meeting handler, availability is checked before the type filter, so
-                // an unrelated type can still come back as FAIL while MEDIACARD is off.
-                Logger.Instance.Info(ClassName, "ProcessSemantic", "Stop Process because {0} is unavailable", type.ToString());
-                ResponseText = sText;
-                return ProcessResult.PROCESS_FAIL;
-            }
             /// 如果不是MEDIACARD也不是OPENQA，则由其他模块处理此指令
             if (type != ServiceType.MEDIACARD && type != ServiceType.OPENQA)
             {
                 return ProcessResult.PROCESS_NONE;
+            }
+            /// 判断模块是否可用
+            if (!VoiceServiceController.Instance.CheckModuleAvailable(ServiceType.MEDIACARD, out string sText))
+            {
+                Logger.Instance.Info(ClassName, "ProcessSemantic", "Stop Process because {0} is unavailable", type.ToString());
+                ResponseText = sText;
+                return ProcessResult.PROCESS_FAIL;
             }
             try
             {
@@ -89,8 +87,8 @@ namespace Evritra.Voice.AssistantService.Module.MediaCard
                     Logger.Instance.Error(ClassName, "ProcessSemantic", "semantic=null");
                     return ProcessResult.PROCESS_FAIL;
                 }
-                // nRet is captured by both callbacks, and they overwrite it from the socket
-                // thread.
+                // nRet is captured by both callbacks, which set it from the socket thread; after
+                // sending, this thread no longer writes it.
                 ProcessResult nRet = ProcessResult.PROCESS_NONE;
                 string message = string.Empty;
                 if (type == ServiceType.MEDIACARD)
@@ -190,7 +188,7 @@ namespace Evritra.Voice.AssistantService.Module.MediaCard
                     ServerMessageController.Instance.SendMessage(message, ClientType.LIVE_CAPTION, callback, verify: true);
                     // This returns before the callback runs. The callback later reports the final
                     // result through SetStatus.
-                    nRet = ProcessResult.PROCESS_ASYNC;
+                    return ProcessResult.PROCESS_ASYNC;
                 }
                 else if (type == ServiceType.OPENQA)
                 {
@@ -259,11 +257,12 @@ namespace Evritra.Voice.AssistantService.Module.MediaCard
                     if (handle.WaitOne(5000))
                     {
                         ResponseText = sResponse;
+                        handle.Dispose();
                     }
                     else
                     {
                         // After a timeout, a late callback can still overwrite nRet, but the value
-                        // has already been returned. The handle is never disposed.
+                        // has already been returned. The handle is left to that callback.
                         ResponseText = "处理超时！";
                         nRet = ProcessResult.PROCESS_FAIL;
                     }
