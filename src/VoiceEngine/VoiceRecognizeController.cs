@@ -597,6 +597,12 @@ namespace Evritra.Voice.VoiceEngine
                                 }
                                 else
                                 {
+                                    // A first pass with no internet leaves None for Disconnected,
+                                    // so that IsVsiAvailable reconnects when the network is back.
+                                    if (_vsiConnection == VsiConnection.None)
+                                    {
+                                        _vsiConnection = VsiConnection.Disconnected;
+                                    }
                                     if (wait > 1000000)
                                     {
                                         wait = 1000000;
@@ -631,11 +637,10 @@ namespace Evritra.Voice.VoiceEngine
                     });
                 }
 
-                // The loop is signalled before the done event is reset. If the loop finishes a
-                // pass between the two calls, its Set is lost, and an isWait caller then waits up
-                // to 15 s for the next pass.
-                _authEventHandles[1].Set();
+                // The done event is reset before the loop is signalled, so the Set of the pass
+                // that this call asks for cannot be lost.
                 _connectDoneEvent.Reset();
+                _authEventHandles[1].Set();
             }
 
             // With isWait the call blocks for up to 15 s for one auth pass. It returns true only
