@@ -208,7 +208,7 @@ namespace Evritra.Voice.AssistantService
                     break;
                 case NativeHelper.PBT_APMSTANDBY:
                     {
-                        Logger.Instance.Info(ClassName, nameof(OnPowerEvent), "eventType=P"+ "BT_APMSTANDBY");
+                        Logger.Instance.Info(ClassName, nameof(OnPowerEvent), "eventType=PBT_APMSTANDBY");
                     }
                     break;
                 case NativeHelper.PBT_APMRESUMESUSPEND:
@@ -235,7 +235,7 @@ namespace Evritra.Voice.AssistantService
             {
                 if (_woVChipState != WovChipState.checking)
                 {
-                    SendAIChipRequestToClient(_woVChipState == WovChipState.available ? true : false);
+                    SendAIChipRequestToClient(_woVChipState == WovChipState.available);
                 }
             }
             else if (notify == MessageNotify.ClientDisconnect && clienttype == ClientType.Assistant)
@@ -310,7 +310,7 @@ namespace Evritra.Voice.AssistantService
                     string vsiMessage = message?.Content?.Content as string;
                     if (vsiMessage != null)
                     {
-                        OnVoiceSessionRequest(vsiMessage);
+                        OnVsiControlMessage(vsiMessage);
                     }
                     break;
             }
@@ -405,10 +405,8 @@ namespace Evritra.Voice.AssistantService
             bool launchResult = NativeWrapper.LaunchAppInUser(presenterPath, "lva:aichip", false);
             if (launchResult)
             {
-                {
-                    Logger.Instance.Info(ClassName, nameof(LaunchAndWakeup), "LaunchAppInUser result is: {0}, file path is: {1}", launchResult, presenterPath);
-                    return true;
-                }
+                Logger.Instance.Info(ClassName, nameof(LaunchAndWakeup), "LaunchAppInUser result is: {0}, file path is: {1}", launchResult, presenterPath);
+                return true;
             }
             else
             {
@@ -418,7 +416,7 @@ namespace Evritra.Voice.AssistantService
             return false;
         }
 
-        private void OnVoiceSessionRequest(string message)
+        private void OnVsiControlMessage(string message)
         {
             try
             {
