@@ -76,7 +76,7 @@ namespace Evritra.Voice.AssistantService
             }
             // Set on every path, so a failed call clears a name left by an earlier success.
             this.HWKey_Name = isOK ? "Fn+Ctrl" : null;
-            Logger.Instance.Info(ClassName, "Initial", "End result={0}", new object[] { isOK.ToString() });
+            Logger.Instance.Info(ClassName, "Initial", "End result={0}", isOK.ToString());
             return isOK;
         }
 
@@ -89,7 +89,7 @@ namespace Evritra.Voice.AssistantService
                 {
                     // Detach before Stop so no further events reach the handler while the watcher
                     // shuts down.
-                    _watcher.EventArrived -= new EventArrivedEventHandler(this.OnEventArrived);
+                    _watcher.EventArrived -= OnEventArrived;
                     _watcher.Stop();
                     _watcher = null;
                 }
@@ -97,7 +97,7 @@ namespace Evritra.Voice.AssistantService
             }
             catch (Exception ex)
             {
-                Logger.Instance.Error(ClassName, "UnInitial", "Exception={0}", new object[] { ex.Message });
+                Logger.Instance.Error(ClassName, "UnInitial", "Exception={0}", ex.Message);
             }
             Logger.Instance.Info(ClassName, "UnInitial", "End");
         }
@@ -131,7 +131,7 @@ namespace Evritra.Voice.AssistantService
             }
             catch (Exception ex)
             {
-                Logger.Instance.Warn(ClassName, "GetIfSupportOrVersion", "Exception={0}", new object[] { ex.Message });
+                Logger.Instance.Warn(ClassName, "GetIfSupportOrVersion", "Exception={0}", ex.Message);
             }
             return "0";
         }
@@ -151,20 +151,19 @@ namespace Evritra.Voice.AssistantService
                 }
                 // The event class name goes straight into the WQL text, so the profile value must
                 // be a valid class name.
-                string scrpit = string.Format("SELECT * FROM {0}", eventName);
-                WqlEventQuery query = new WqlEventQuery(scrpit);
+                WqlEventQuery query = new WqlEventQuery(string.Format("SELECT * FROM {0}", eventName));
                 ManagementScope scope = new ManagementScope(@"root\WMI");
 
                 // An earlier watcher, left by a repeated Initial, is detached and stopped first.
                 if (_watcher != null)
                 {
-                    _watcher.EventArrived -= new EventArrivedEventHandler(this.OnEventArrived);
+                    _watcher.EventArrived -= OnEventArrived;
                     _watcher.Stop();
                 }
                 _watcher = new ManagementEventWatcher(scope, query);
                 // Removing first keeps the handler from being attached twice.
-                _watcher.EventArrived -= new EventArrivedEventHandler(this.OnEventArrived);
-                _watcher.EventArrived += new EventArrivedEventHandler(this.OnEventArrived);
+                _watcher.EventArrived -= OnEventArrived;
+                _watcher.EventArrived += OnEventArrived;
                 _watcher.Start();
                 Logger.Instance.Info(ClassName, "TryToRegisteHotKey", "ManagementEventWatcher Started");
                 isOK = true;
@@ -181,7 +180,7 @@ namespace Evritra.Voice.AssistantService
         {
             try
             {
-                Logger.Instance.Info(ClassName, "OnEventArrived", "{0} event occurred.", new object[] { e.NewEvent["__CLASS"] });
+                Logger.Instance.Info(ClassName, "OnEventArrived", "{0} event occurred.", e.NewEvent["__CLASS"]);
                 // A missing or non-numeric PressTypeDataVal is not filtered out and still triggers
                 // the hotkey message.
                 var backProperties = e?.NewEvent?.Properties["PressTypeDataVal"];
@@ -200,7 +199,7 @@ namespace Evritra.Voice.AssistantService
             }
             catch (Exception ex)
             {
-                Logger.Instance.Warn(ClassName, "OnEventArrived", "Exception={0}", new object[] { ex.Message });
+                Logger.Instance.Warn(ClassName, "OnEventArrived", "Exception={0}", ex.Message);
             }
         }
     }

@@ -77,12 +77,12 @@ namespace Evritra.Voice.AssistantService
             }
             catch (Exception ex)
             {
-                Logger.Instance.Warn(ClassName, "Initial", "Exception={0}", new object[] { ex.Message });
+                Logger.Instance.Warn(ClassName, "Initial", "Exception={0}", ex.Message);
                 isOK = false;
             }
             this.HWKey_Name = isOK ? "Fn+Ctrl" : null;
             IsInitial = isOK;
-            Logger.Instance.Info(ClassName, "Initial", "End result={0}", new object[] { isOK.ToString() });
+            Logger.Instance.Info(ClassName, "Initial", "End result={0}", isOK.ToString());
             return isOK;
         }
         public void UnInitial()
@@ -101,7 +101,7 @@ namespace Evritra.Voice.AssistantService
             }
             catch (Exception ex)
             {
-                Logger.Instance.Error(ClassName, "UnInitial", "Exception={0}", new object[] { ex.Message });
+                Logger.Instance.Error(ClassName, "UnInitial", "Exception={0}", ex.Message);
             }
             // Cleared even when stopping throws, so a later Initial tries again.
             IsInitial = false;
