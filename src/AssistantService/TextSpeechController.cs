@@ -72,7 +72,7 @@ namespace Evritra.Voice.AssistantService
         public Boolean LoadSpeakers(String language)
         {
             _speakers.Clear();
-            SettingOptionItem solvenSpeaker = null;
+            SettingOptionItem selectedSpeaker = null;
             InitVSISpeaker();
 
             if (_speakers.Count <= 0)
@@ -80,30 +80,30 @@ namespace Evritra.Voice.AssistantService
 
             // The saved id is read from the "tts" section, up to 128 characters; blank means use
             // default_speaker.
-            String solvenId = NativeWrapper.ReadProfile("tts", "currentid", 128);
-            if (string.IsNullOrWhiteSpace(solvenId))
-                solvenId = default_speaker;
+            String savedId = NativeWrapper.ReadProfile("tts", "currentid", 128);
+            if (string.IsNullOrWhiteSpace(savedId))
+                savedId = default_speaker;
 
             foreach (SettingOptionItem item in _speakers)
             {
                 // A null id stops the whole load with false, before any speaker is selected.
                 if (item.id == null) return false;
-                if (item.id.Equals(solvenId, StringComparison.OrdinalIgnoreCase))
+                if (item.id.Equals(savedId, StringComparison.OrdinalIgnoreCase))
                 {
-                    solvenSpeaker = item;
+                    selectedSpeaker = item;
                     break;
                 }
             }
 
             // An unknown saved id falls back to the first listed speaker.
-            if (solvenSpeaker == null)
+            if (selectedSpeaker == null)
             {
-                solvenSpeaker = _speakers[0];
+                selectedSpeaker = _speakers[0];
             }
 
             // stopRecognize is false so that loading speakers does not end a running recognition
             // session.
-            if (SetSpeaker(solvenSpeaker.id, false) == false)
+            if (SetSpeaker(selectedSpeaker.id, false) == false)
             {
                 // If SetSpeaker failed, VSI is enabled with default_speaker without asking the
                 // engine to accept it. If that id is not in the list either, the method still
