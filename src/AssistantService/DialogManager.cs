@@ -99,14 +99,14 @@ namespace Evritra.Voice.AssistantService
             data.Text = text;
             data.IsMulti = isMultiRound;
             data.IsFinished = isFinished;
-            return AddDialaogV2(data);
+            return AddDialogV2(data);
         }
 
         /// <summary>
         /// Builds a Cognition_AddDialog service message with DialogData as typed content instead of
         /// going through MessageAssembler. Null data returns false.
         /// </summary>
-        public bool AddDialaogV2(DialogData data)
+        public bool AddDialogV2(DialogData data)
         {
             if (data == null)
             {
