@@ -216,15 +216,15 @@ namespace Evritra.Voice.AssistantService
         /// <summary>
         /// Sends one text translation request and waits for its asynchronous result. The returned
         /// tuple holds the translated text and a TranscribeErrorCode cast to int. Empty arguments
-        /// return ("", 1) without a call to the engine. On failure, timeout or exception the text
-        /// is null or empty and the code is set to match.
+        /// return "" and ErrorCode_TranslationFailed without a call to the engine. On failure,
+        /// timeout or exception the text is null or empty and the code is set to match.
         /// </summary>
         public async static Task<Tuple<string, int>> TranscribeText(string srcLanguage, string dstLanguage, string srcText)
         {
             if (string.IsNullOrEmpty(srcLanguage) || string.IsNullOrEmpty(dstLanguage) ||
                 string.IsNullOrEmpty(srcText))
             {
-                return new Tuple<string, int>("", 1);
+                return new Tuple<string, int>("", (int)TranscribeErrorCode.ErrorCode_TranslationFailed);
             }
 
             string dstText = null;
@@ -563,25 +563,23 @@ namespace Evritra.Voice.AssistantService
                                 catch (Exception)
                                 {
                                 }
-                                string vioceInput_Error_Message = VoiceInputErrorMsgMapping(voice_input_error);
-                                VoiceInputStatusManager.Instance.SetStatus(evt, null, vioceInput_Error_Message, voice_input_error);
+                                VoiceInputStatusManager.Instance.SetStatus(evt, null, VoiceInputErrorMsgMapping(voice_input_error), voice_input_error);
                             }
                             else if (value == (int)InputSourceType.INPUT_SOURCE_SPEAKER)
                             {
-                                string voice_transaction_error = "TRANSLATION_ERROR";
+                                string voice_translation_error = "TRANSLATION_ERROR";
                                 try
                                 {
                                     JObject jsonObject = JObject.Parse(message);
                                     if (jsonObject != null && jsonObject["cause"] != null)
                                     {
-                                        voice_transaction_error = jsonObject["cause"].ToString();
+                                        voice_translation_error = jsonObject["cause"].ToString();
                                     }
                                 }
                                 catch (Exception)
                                 {
                                 }
-                                string voiceTransaction_Error_Message = TranslationErrorMsgMapping(voice_transaction_error);
-                                VoiceTranslationStatusManager.Instance.SetStatus(evt, null, voiceTransaction_Error_Message, voice_transaction_error);
+                                VoiceTranslationStatusManager.Instance.SetStatus(evt, null, TranslationErrorMsgMapping(voice_translation_error), voice_translation_error);
                             }
                             else if (value == (int)InputSourceType.INPUT_SOURCE_SUBTITLE)
                             {
@@ -597,25 +595,23 @@ namespace Evritra.Voice.AssistantService
                                 catch (Exception)
                                 {
                                 }
-                                string voiceSubtitle_Error_Message = TranslationErrorMsgMapping(voice_subtitle_error);
-                                VoiceSubtitleStatusManager.Instance.SetStatus(evt, null, voiceSubtitle_Error_Message, voice_subtitle_error);
+                                VoiceSubtitleStatusManager.Instance.SetStatus(evt, null, TranslationErrorMsgMapping(voice_subtitle_error), voice_subtitle_error);
                             }
                             else if (value == 5)
                             {
-                                string voice_subtitle_error = "TRANSLATION_ERROR";
+                                string notes_vtt_error = "TRANSLATION_ERROR";
                                 try
                                 {
                                     JObject jsonObject = JObject.Parse(message);
                                     if (jsonObject != null && jsonObject["cause"] != null)
                                     {
-                                        voice_subtitle_error = jsonObject["cause"].ToString();
+                                        notes_vtt_error = jsonObject["cause"].ToString();
                                     }
                                 }
                                 catch (Exception)
                                 {
                                 }
-                                string voiceSubtitle_Error_Message = TranslationErrorMsgMapping(voice_subtitle_error);
-                                NotesVTTStatusManager.Instance.SetStatus(evt, null, voiceSubtitle_Error_Message, voice_subtitle_error);
+                                NotesVTTStatusManager.Instance.SetStatus(evt, null, TranslationErrorMsgMapping(notes_vtt_error), notes_vtt_error);
                             }
                             break;
                         // Alarms are not routed for value 5, so NotesVTT receives no alarm status.

@@ -209,14 +209,14 @@ namespace Evritra.Voice.VoiceEngine
 
         /// <summary>
         /// Returns the translated text and a TranscribeErrorCode as an int. Missing input gives
-        /// ("", 1) without calling the engine. The result text arrives later through a
-        /// transcribe_text event, matched by dialog ID.
+        /// "" and ErrorCode_TranslationFailed without calling the engine. The result text arrives
+        /// later through a transcribe_text event, matched by dialog ID.
         /// </summary>
         public static async Task<Tuple<string, int>> TranscribeText(string srcLanguage, string dstLanguage, string srcText)
         {
             if (string.IsNullOrEmpty(srcLanguage) || string.IsNullOrEmpty(dstLanguage) || string.IsNullOrEmpty(srcText))
             {
-                return new Tuple<string, int>("", 1);
+                return new Tuple<string, int>("", (int)TranscribeErrorCode.ErrorCode_TranslationFailed);
             }
             string dstText = null;
             // The native call writes the dialog ID into this buffer. Its capacity, 260, is passed
@@ -281,7 +281,7 @@ namespace Evritra.Voice.VoiceEngine
                 {
                     dstText = null;
                     errorCode = TranscribeErrorCode.ErrorCode_Exception;
-                    Logger.Instance.Error("VoiceRecognizeController", "TranscribeText", e.Message, new object[] { });
+                    Logger.Instance.Error("VoiceRecognizeController", "TranscribeText", e.Message);
                 }
             });
             return new Tuple<string, int>(dstText, (int)errorCode);
