@@ -109,7 +109,7 @@ namespace Evritra.Voice.VoiceEngine
 
                 // JObject.Parse throws on malformed JSON or a non-object root; the catch below
                 // turns that into a null result.
-                JObject transText = JObject.Parse(message) as JObject;
+                JObject transText = JObject.Parse(message);
                 if (transText == null)
                 {
                     return null;
@@ -181,7 +181,7 @@ namespace Evritra.Voice.VoiceEngine
                 // dialogid
                 if (transText["dialogid"] != null)
                 {
-                    translationItem.DislodId = transText["dialogid"].ToString();
+                    translationItem.DialogId = transText["dialogid"].ToString();
                 }
 
                 // speakerId
@@ -253,7 +253,7 @@ namespace Evritra.Voice.VoiceEngine
 
                 LanguagesConfigData configData = new LanguagesConfigData();
 
-                JObject configInfo = JObject.Parse(config) as JObject;
+                JObject configInfo = JObject.Parse(config);
 
                 if (configInfo == null)
                 {
@@ -351,25 +351,25 @@ namespace Evritra.Voice.VoiceEngine
             {
                 // A null config makes Parse throw, and the method then returns null. An empty
                 // "data" gives an empty list.
-                JObject serviceObj = JObject.Parse(config) as JObject;
+                JObject serviceObj = JObject.Parse(config);
 
                 if (serviceObj == null || serviceObj["data"] == null)
                 {
                     return null;
                 }
 
-                var fileds = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>>();
+                var fields = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>>();
                 foreach (var item in serviceObj["data"].Children())
                 {
                     // Entries lacking either scene or name are skipped silently.
                     if ((item["scene"] != null) && (item["name"] != null))
                     {
-                        fileds.Add(new System.Collections.Generic.KeyValuePair<string, string>(
+                        fields.Add(new System.Collections.Generic.KeyValuePair<string, string>(
                             item["scene"].ToString(), item["name"].ToString()));
                     }
                 }
 
-                return fileds;
+                return fields;
             }
             catch (Exception ex)
             {
