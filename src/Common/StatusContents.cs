@@ -1,4 +1,5 @@
 using System;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Evritra.Voice.Common
@@ -17,7 +18,11 @@ namespace Evritra.Voice.Common
         public bool IsNew { get; set; }
         public string SentenceId { get; set; }
         public JToken SentenceIdJToken { get; set; }
-        public string DislodId { get; set; }
+        /// <summary>
+        /// Dialog id of the result; clients read it under the name DislodId.
+        /// </summary>
+        [JsonProperty("DislodId")]
+        public string DialogId { get; set; }
         public string SpeakerId { get; set; }
         public string SequenceID { get; set; }
         public bool IsEnd { get; set; }
