@@ -165,7 +165,7 @@ namespace Evritra.Voice.Tests
             SendProperty("Property_QueryBasic");
             Assert.True((bool)Next(ClientType.Voice, "Property_QueryBasicResult")["IsAvailable"]);
 
-            VoicePropertyManager.Instance._basicProperty.IsAvailable = false;
+            VoicePropertyManager.Instance.BasicProperty.IsAvailable = false;
             SendProperty("Property_QueryBasic");
             None(ClientType.Voice, "Property_QueryBasicResult");
             VoicePropertyManager.Instance.UpdateBasicProperty("cn", "zh-CN", "prod");

@@ -73,16 +73,16 @@ namespace Evritra.Voice.AssistantService.Notes
                 lock (VoiceEngineStatus)
                 {
                     VoiceEngineStatus.VoiceEngineEnable = Evritra.Voice.AssistantService.Setting.VoicePropertyManager.Instance.IsVsiAvailable;
-                    if (Evritra.Voice.AssistantService.Setting.VoicePropertyManager.Instance._basicProperty != null)
+                    if (Evritra.Voice.AssistantService.Setting.VoicePropertyManager.Instance.BasicProperty != null)
                     {
-                        VoiceEngineStatus.VoiceToTextEnable = Evritra.Voice.AssistantService.Setting.VoicePropertyManager.Instance._basicProperty.VoiceInputEnabled;
+                        VoiceEngineStatus.VoiceToTextEnable = Evritra.Voice.AssistantService.Setting.VoicePropertyManager.Instance.BasicProperty.VoiceInputEnabled;
                     }
                     else
                     {
                         // No basic property means voice-to-text is reported as disabled.
                         VoiceEngineStatus.VoiceToTextEnable = false;
                     }
-                    VoiceEngineStatus.LanguagesConfig = Evritra.Voice.AssistantService.Setting.VoicePropertyManager.Instance._vsiProperty?.VoiceToTextConfig;
+                    VoiceEngineStatus.LanguagesConfig = Evritra.Voice.AssistantService.Setting.VoicePropertyManager.Instance.VsiProperty?.VoiceToTextConfig;
                     if (!IsInitialized)
                     {
                         IsInitialized = true;

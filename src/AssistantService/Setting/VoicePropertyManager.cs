@@ -23,12 +23,12 @@ namespace Evritra.Voice.AssistantService.Setting
         /// </summary>
         private static string ClassName = typeof(VoicePropertyManager).Name;
         private static object _sLock = new object();
-        public BasicProperty _basicProperty
+        public BasicProperty BasicProperty
         {
             get;
             private set;
         }
-        public VsiProperty _vsiProperty
+        public VsiProperty VsiProperty
         {
             get;
             private set;
@@ -41,7 +41,7 @@ namespace Evritra.Voice.AssistantService.Setting
         {
             get
             {
-                if (_vsiProperty != null && !string.IsNullOrEmpty(_vsiProperty.AuthToken))
+                if (VsiProperty != null && !string.IsNullOrEmpty(VsiProperty.AuthToken))
                 {
                     return true;
                 }
@@ -56,9 +56,9 @@ namespace Evritra.Voice.AssistantService.Setting
         /// </summary>
         private VoicePropertyManager()
         {
-            _basicProperty = new BasicProperty();
-            _vsiProperty = new VsiProperty();
-            _basicProperty.VoiceEnabled = false;
+            BasicProperty = new BasicProperty();
+            VsiProperty = new VsiProperty();
+            BasicProperty.VoiceEnabled = false;
         }
 
         public static VoicePropertyManager Instance
@@ -90,36 +90,36 @@ namespace Evritra.Voice.AssistantService.Setting
         {
             try
             {
-                lock (_basicProperty)
+                lock (BasicProperty)
                 {
                     // IsAvailable is set before OnInitialized fires, so
                     // OnBasicPropertyInitializedEvent, which checks it under the same lock, will
                     // send the query result.
-                    _basicProperty.IsAvailable = true;
-                    _basicProperty.VoiceEnabled = VoiceServiceController.Instance.VoiceEnabled;
-                    _basicProperty.ServerEndpoint = serverEndpoint;
-                    _basicProperty.ProductLanguage = productLanguage;
-                    _basicProperty.ServerType = serverType;
-                    _basicProperty.AutoStart = IsAssistantAutoStart();
-                    _basicProperty.MultiRoundVoice = VoiceRecognizeController.Instance.GetMultiRoundVoice();
+                    BasicProperty.IsAvailable = true;
+                    BasicProperty.VoiceEnabled = VoiceServiceController.Instance.VoiceEnabled;
+                    BasicProperty.ServerEndpoint = serverEndpoint;
+                    BasicProperty.ProductLanguage = productLanguage;
+                    BasicProperty.ServerType = serverType;
+                    BasicProperty.AutoStart = IsAssistantAutoStart();
+                    BasicProperty.MultiRoundVoice = VoiceRecognizeController.Instance.GetMultiRoundVoice();
                     // The language list is rebuilt from scratch, so an endpoint removed from
                     // EndpointList also disappears here.
-                    _basicProperty.ProductLanguages.Clear();
+                    BasicProperty.ProductLanguages.Clear();
                     foreach (var item in VoiceServiceController.Instance.EndpointList)
                     {
-                        _basicProperty.ProductLanguages.Add(new LanguageItem(item.Key, item.Value));
+                        BasicProperty.ProductLanguages.Add(new LanguageItem(item.Key, item.Value));
                     }
-                    _basicProperty.CognitionEnabled = VoiceServiceController.Instance.CognitionEnabled;
-                    _basicProperty.TranslationEnabled = VoiceServiceController.Instance.TranslationEnabled;
-                    _basicProperty.VoiceInputEnabled = VoiceServiceController.Instance.VoiceInputEnabled;
-                    _basicProperty.SubtitleEnabled = VoiceServiceController.Instance.SubtitleEnabled;
-                    _basicProperty.Components = VoiceServiceController.Instance.Components;
+                    BasicProperty.CognitionEnabled = VoiceServiceController.Instance.CognitionEnabled;
+                    BasicProperty.TranslationEnabled = VoiceServiceController.Instance.TranslationEnabled;
+                    BasicProperty.VoiceInputEnabled = VoiceServiceController.Instance.VoiceInputEnabled;
+                    BasicProperty.SubtitleEnabled = VoiceServiceController.Instance.SubtitleEnabled;
+                    BasicProperty.Components = VoiceServiceController.Instance.Components;
                 }
                 // This runs outside the lock. A query that got in earlier and subscribed
                 // OnBasicPropertyInitializedEvent gets its answer through this call.
-                if (_basicProperty.OnInitialized != null)
+                if (BasicProperty.OnInitialized != null)
                 {
-                    _basicProperty.OnInitialized.Invoke();
+                    BasicProperty.OnInitialized.Invoke();
                 }
 
                 if (sendMsg)
@@ -145,7 +145,7 @@ namespace Evritra.Voice.AssistantService.Setting
         /// </summary>
         public bool UpdateVsiProperty(string param, bool sendMsg = true)
         {
-            lock (_vsiProperty)
+            lock (VsiProperty)
             {
                 if (!string.IsNullOrEmpty(param))
                 {
@@ -156,25 +156,25 @@ namespace Evritra.Voice.AssistantService.Setting
                         var envJson = Newtonsoft.Json.Linq.JObject.Parse(param);
                         // A missing key yields null, which leaves IsVsiAvailable false when it is
                         // the token.
-                        _vsiProperty.EvritraID = envJson?["uid"]?.ToString();
-                        _vsiProperty.AuthToken = envJson?["token"]?.ToString();
+                        VsiProperty.EvritraID = envJson?["uid"]?.ToString();
+                        VsiProperty.AuthToken = envJson?["token"]?.ToString();
                     }
                     catch (Exception)
                     {
                     }
-                    _vsiProperty.Speakers = TextSpeechController.Instance.GetAllSpeakers();
-                    _vsiProperty.CurrentSpeaker = TextSpeechController.Instance.GetSpeaker();
+                    VsiProperty.Speakers = TextSpeechController.Instance.GetAllSpeakers();
+                    VsiProperty.CurrentSpeaker = TextSpeechController.Instance.GetSpeaker();
 
                     var info = VSIEngineController.GetVoiceToTextConfiguration();
                     // With no configuration, the previous VoiceToTextConfig stays in place.
                     if (info != null)
                     {
-                        _vsiProperty.VoiceToTextConfig = TranslateParser.Instance.ParseConfigInfo(info);
+                        VsiProperty.VoiceToTextConfig = TranslateParser.Instance.ParseConfigInfo(info);
                     }
                 }
                 else
                 {
-                    _vsiProperty.AuthToken = null;
+                    VsiProperty.AuthToken = null;
                 }
             }
             // Sending happens outside the lock.
@@ -191,7 +191,7 @@ namespace Evritra.Voice.AssistantService.Setting
             {
                 Name = "Property_Basic",
                 CommandResult = true,
-                Content = _basicProperty,
+                Content = BasicProperty,
                 ContentType = typeof(BasicProperty),
             };
             ServiceMessage systemMessage = new ServiceMessage()
@@ -210,7 +210,7 @@ namespace Evritra.Voice.AssistantService.Setting
             {
                 Name = "Property_Vsi",
                 CommandResult = true,
-                Content = _vsiProperty,
+                Content = VsiProperty,
                 ContentType = typeof(VsiProperty),
             };
             ServiceMessage systemMessage = new ServiceMessage()
@@ -230,17 +230,17 @@ namespace Evritra.Voice.AssistantService.Setting
         /// </summary>
         public bool GetVoiceToTextServiceInfo(string srcLanguage, string dstLanguage, ref string serviceType, ref string serviceId)
         {
-            if (IsVsiAvailable && _vsiProperty.VoiceToTextConfig != null)
+            if (IsVsiAvailable && VsiProperty.VoiceToTextConfig != null)
             {
-                var fromLanguage = _vsiProperty.VoiceToTextConfig.FromLanguages.Find(lang => { return lang.ID == srcLanguage; });
-                var toLanguage = _vsiProperty.VoiceToTextConfig.ToLanguages.Find(lang => { return lang.ID == dstLanguage; });
+                var fromLanguage = VsiProperty.VoiceToTextConfig.FromLanguages.Find(lang => { return lang.ID == srcLanguage; });
+                var toLanguage = VsiProperty.VoiceToTextConfig.ToLanguages.Find(lang => { return lang.ID == dstLanguage; });
                 if (toLanguage != null && fromLanguage != null)
                 {
                     // The null-conditional operator means a missing default service writes null
                     // into both outputs.
-                    serviceId = _vsiProperty.VoiceToTextConfig.DefaultTransService?.serviceId;
-                    serviceType = _vsiProperty.VoiceToTextConfig.DefaultTransService?.serviceType;
-                    foreach (var item in _vsiProperty.VoiceToTextConfig.TransServices)
+                    serviceId = VsiProperty.VoiceToTextConfig.DefaultTransService?.serviceId;
+                    serviceType = VsiProperty.VoiceToTextConfig.DefaultTransService?.serviceType;
+                    foreach (var item in VsiProperty.VoiceToTextConfig.TransServices)
                     {
                         if (item.srcLang == srcLanguage && item.dstlang == dstLanguage)
                         {
@@ -270,7 +270,7 @@ namespace Evritra.Voice.AssistantService.Setting
             {
                 return;
             }
-            Task task = Task.Run(() =>
+            Task.Run(() =>
             {
                 try
                 {
@@ -306,8 +306,8 @@ namespace Evritra.Voice.AssistantService.Setting
         private bool OnQueryRequest()
         {
             VoiceServiceProperty voiceServiceProperty = new VoiceServiceProperty();
-            voiceServiceProperty.basicProperty = _basicProperty;
-            voiceServiceProperty.vsiProperty = _vsiProperty;
+            voiceServiceProperty.basicProperty = BasicProperty;
+            voiceServiceProperty.vsiProperty = VsiProperty;
             ContentData dataContent = new ContentData()
             {
                 Name = "Property_All",
@@ -331,9 +331,9 @@ namespace Evritra.Voice.AssistantService.Setting
         /// </summary>
         private bool OnQueryRequest_Basic()
         {
-            lock (_basicProperty)
+            lock (BasicProperty)
             {
-                if (_basicProperty.IsAvailable)
+                if (BasicProperty.IsAvailable)
                 {
                     // Property is ready.
                     return SendBasicQueryResult();
@@ -342,10 +342,10 @@ namespace Evritra.Voice.AssistantService.Setting
                 {
                     // Property is not ready, waiting for update event.
                     // Remove event to make sure
-                    _basicProperty.OnInitialized -= OnBasicPropertyInitializedEvent;
+                    BasicProperty.OnInitialized -= OnBasicPropertyInitializedEvent;
                     // Removing before adding keeps repeated queries from stacking duplicate
                     // handlers, so one initialization sends exactly one reply.
-                    _basicProperty.OnInitialized += OnBasicPropertyInitializedEvent;
+                    BasicProperty.OnInitialized += OnBasicPropertyInitializedEvent;
                 }
             }
 
@@ -355,10 +355,10 @@ namespace Evritra.Voice.AssistantService.Setting
         private void OnBasicPropertyInitializedEvent()
         {
             // Unsubscribes first so the handler fires once per pending query.
-            _basicProperty.OnInitialized -= OnBasicPropertyInitializedEvent;
-            lock (_basicProperty)
+            BasicProperty.OnInitialized -= OnBasicPropertyInitializedEvent;
+            lock (BasicProperty)
             {
-                if (_basicProperty.IsAvailable)
+                if (BasicProperty.IsAvailable)
                 {
                     SendBasicQueryResult();
                 }
@@ -371,7 +371,7 @@ namespace Evritra.Voice.AssistantService.Setting
             {
                 Name = "Property_Basic",
                 CommandResult = true,
-                Content = _basicProperty,
+                Content = BasicProperty,
                 ContentType = typeof(BasicProperty),
             };
             ServiceMessage systemMessage = new ServiceMessage()
@@ -407,15 +407,15 @@ namespace Evritra.Voice.AssistantService.Setting
                                     // Only a speaker already in the known list is accepted,
                                     // matched by id, and the list's own item is stored instead of
                                     // the client's copy.
-                                    var foundItem = _vsiProperty.Speakers.FirstOrDefault(item => { return item.id == speaker.id; });
+                                    var foundItem = VsiProperty.Speakers.FirstOrDefault(item => { return item.id == speaker.id; });
                                     if (foundItem != null)
                                     {
                                         result = TextSpeechController.Instance.SetSpeaker(foundItem.id);
                                         if (result)
                                         {
-                                            lock (_vsiProperty)
+                                            lock (VsiProperty)
                                             {
-                                                _vsiProperty.CurrentSpeaker = foundItem;
+                                                VsiProperty.CurrentSpeaker = foundItem;
                                                 SendVsiPropertyData();
                                             }
 
@@ -446,9 +446,9 @@ namespace Evritra.Voice.AssistantService.Setting
                                 result = VoiceRecognizeController.Instance.SetMultiRoundVoice(status);
                                 if (result)
                                 {
-                                    lock (_basicProperty)
+                                    lock (BasicProperty)
                                     {
-                                        _basicProperty.MultiRoundVoice = status;
+                                        BasicProperty.MultiRoundVoice = status;
                                         SendBasicPropertyData();
                                     }
                                 }
@@ -504,9 +504,9 @@ namespace Evritra.Voice.AssistantService.Setting
                                 {
                                     // Runs in finally, so the client is told the state the
                                     // registry holds, also when the write failed.
-                                    lock (_basicProperty)
+                                    lock (BasicProperty)
                                     {
-                                        _basicProperty.AutoStart = IsAssistantAutoStart();
+                                        BasicProperty.AutoStart = IsAssistantAutoStart();
                                         SendBasicPropertyData();
                                     }
                                 }
