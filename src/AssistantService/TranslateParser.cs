@@ -92,8 +92,7 @@ namespace Evritra.Voice.AssistantService
 
                 if (o["seq"] != null)
                 {
-                    string seq = o["seq"].ToString();
-                    item.SequenceID = seq;
+                    item.SequenceID = o["seq"].ToString();
                 }
 
                 if (o["finished"] != null)

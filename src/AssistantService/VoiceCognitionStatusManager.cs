@@ -25,7 +25,7 @@ namespace Evritra.Voice.AssistantService
         private List<ClientType> _clientList;
 
         //Loop 15000:Trigger wakeup status to A, run processing timer for 15s, set status to processing or wakeup
-        #region TimerPorcessing
+        #region TimerProcessing
         private Timer _timer_P;
         /// <summary>
         /// Processing timeout is 15 s; after it, Timer_P_Tick ends a request still in Processing.

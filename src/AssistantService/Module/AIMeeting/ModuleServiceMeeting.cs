@@ -101,7 +101,7 @@ namespace Evritra.Voice.AssistantService.Module.AIMeeting
                     case "CreateFollowUpMeeting":
                         //data:options
                         JObject msgdata = JObject.Parse(data.ToString());
-                        Dictionary<string, string> dictone = new Dictionary<string, string>();
+                        Dictionary<string, string> propertyValues = new Dictionary<string, string>();
                         foreach (var item in msgdata["properties"])
                         {
                             //{"key":"date","values":["1"],"rawValues":["11"]}
@@ -111,14 +111,14 @@ namespace Evritra.Voice.AssistantService.Module.AIMeeting
                             // Only the first entry of "values" is kept. Dictionary.Add throws on a
                             // repeated key, so a duplicate property fails the whole command.
                             var itemValues = jro["values"][0].ToString();
-                            dictone.Add(itemKey, itemValues);
+                            propertyValues.Add(itemKey, itemValues);
                         }
                         string sDate = null;
                         string sTime = null;
                         string sEvent = null;
 
 
-                        foreach (var item in dictone)
+                        foreach (var item in propertyValues)
                         {
                             switch (item.Key.ToString())
                             {

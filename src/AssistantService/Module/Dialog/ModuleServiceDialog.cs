@@ -139,13 +139,13 @@ namespace Evritra.Voice.AssistantService.Module.Dialog
                 {
                     // autorun and showurl may be null. The tokens are forwarded as they are, so
                     // the client receives whatever the semantic carried.
-                    JToken audo = jObject["content"]?["autorun"];
+                    JToken autorun = jObject["content"]?["autorun"];
                     JToken show = jObject["content"]?["showurl"];
 
                     JObject o = new JObject();
                     o.Add("url", jToken);
                     o.Add("reply", reply);
-                    o.Add("autorun", audo);
+                    o.Add("autorun", autorun);
                     o.Add("showurl", show);
                     var body = MessageAssembler.Operation("show_content", "urldialog", o);
                     ret = ServerMessageController.Instance.SendMessage(body, ClientType.Assistant);
