@@ -233,7 +233,7 @@ namespace Evritra.Voice.VoiceEngine
                         translationTextDoneEvent = new AutoResetEvent(false)
                     };
 
-                    if (CuiEngineWrapper.TranscribeText(srcLanguage, dstLanguage, srcText, dialogID, Convert.ToInt32(260)) &&
+                    if (CuiEngineWrapper.TranscribeText(srcLanguage, dstLanguage, srcText, dialogID, 260) &&
                         !string.IsNullOrEmpty(dialogID.ToString()))
                     {
                         // The handle is registered only after the request returns, so a result
