@@ -132,7 +132,7 @@ namespace Evritra.Voice.VoiceEngine
             }
             // inputSource is a bit mask: bit 1 is the microphone and bit 2 is the speaker. Each
             // selected source must have its device present, or the start is refused.
-            if (((int)inputSource & 1) != 0)
+            if ((inputSource & InputSourceType.INPUT_SOURCE_MIC) != 0)
             {
                 if (CoreAudioWrapper.IsFindMicDevice(inputDeviceId) == false)
                 {
@@ -140,7 +140,7 @@ namespace Evritra.Voice.VoiceEngine
                     return false;
                 }
             }
-            if (((int)inputSource & 2) != 0)
+            if ((inputSource & InputSourceType.INPUT_SOURCE_SPEAKER) != 0)
             {
                 if (CoreAudioWrapper.IsFindSpeakerDevice(outputDeviceId) == false &&
                     CoreAudioWrapper.IsFindSpeakerDevice(outputDeviceId) == false)
